@@ -197,19 +197,19 @@ namespace SOLNOTEC.Device.Lutron
 
                   if (!b.isListed)
                   {
-                     b.aln(true);
+                     b.setListed(true);
                      if (lightsById.Values.Any(x => x.isListed))
-                        b.alm();
+                        b.clearAddress();
                      created.Add(b);
                   }
                }
 
                // Lights above the new count stay in the dictionary and are reported through
                // onUpdate rather than removed.
-               foreach (var b in lightsById.Values.Where(x => x.ID > lights))
+               foreach (var b in lightsById.Values.Where(x => x.Number > lights))
                {
-                  b.aln(false);
-                  b.euv(false);
+                  b.setListed(false);
+                  b.setAvailable(false);
                   rescan.Add(b);
                }
             }
@@ -257,7 +257,7 @@ namespace SOLNOTEC.Device.Lutron
       /// Returns an empty string on success, otherwise a message for the user. An address already
       /// held by any light, including this one, is refused.
       /// </summary>
-      internal string afo( HomeWorksLight b, string address, string status )
+      internal string setAddress( HomeWorksLight b, string address, string status )
       {
          onConsole?.Invoke($"HomeWorks.SendData: id={b.ID}, {address}, {status}");
 
@@ -275,7 +275,7 @@ namespace SOLNOTEC.Device.Lutron
             if (device != null)
                return $"{resolved} assigned to {device.Name}.";
 
-            b.alm(resolved, type == "ON");
+            b.setAddress(resolved, type == HomeWorksLight.cSwitch);
          }
 
          sendStatus(b);
@@ -409,7 +409,7 @@ namespace SOLNOTEC.Device.Lutron
          killTimeout();
 
          foreach (var b in Lights)
-            if (b.euv(false))
+            if (b.setAvailable(false))
                onUpdate?.Invoke(b);
       }
 
@@ -517,8 +517,8 @@ namespace SOLNOTEC.Device.Lutron
       }
 
       /// <summary>
-      /// Digits are read as decimal and the output is hex. For example "[1:4:12]" or "1,4,12" gives
-      /// "[01:04:0C]". Dots are not separators, so "1.4.12" becomes one part and gives null. The
+      /// Digits are read and written as decimal. For example "[1:4:12]" or "1,4,12" gives
+      /// "[01:04:12]". Dots are not separators, so "1.4.12" becomes one part and gives null. The
       /// address needs 3 to 5 parts of at most two digits each, and the first part must be 1 to 16.
       /// </summary>
       public static string normalize( string address )
@@ -550,7 +550,7 @@ namespace SOLNOTEC.Device.Lutron
          if (numbers[0] < 1 || numbers[0] > 16)
             return null;
 
-         return $"[{string.Join(":", numbers.Select(n => n.ToString("X2")))}]";
+         return $"[{string.Join(":", numbers.Select(n => n.ToString("D2")))}]";
       }
 
       /// <summary>
@@ -558,7 +558,7 @@ namespace SOLNOTEC.Device.Lutron
       /// h:mm:ss. For example 45 gives "45", 3725 gives "1:02:05", -5 gives "0" and 20000 gives
       /// "4:00:00".
       /// </summary>
-      internal static string eul( int fade )
+      internal static string fadeTime( int fade )
       {
          var seconds = Math.Max(0, Math.Min(fadeMax, fade));
          return seconds < 60 ? seconds.ToString(CultureInfo.InvariantCulture) : $"{seconds / 3600}:{seconds / 60 % 60:00}:{seconds % 60:00}";
@@ -592,7 +592,7 @@ namespace SOLNOTEC.Device.Lutron
          if (b == null || b.Length == 0)
             return;
 
-         b = SOLNOTECLutron.ahw(client, b, onConsole);
+         b = SOLNOTECLutron.StripTelnetCommands(client, b, onConsole);
          if (b.Length == 0)
             return;
 
@@ -737,21 +737,21 @@ namespace SOLNOTEC.Device.Lutron
          if ((address = normalize(parts[1])) == null || !double.TryParse(parts[2].Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out value))
             return;
 
-         afo(address, value);
+         setLevel(address, value);
       }
 
       /// <summary>
       /// A light counts as back online only while logged in. An update is raised if the value
       /// changed or the light came back.
       /// </summary>
-      internal void afo( string address, double value )
+      internal void setLevel( string address, double value )
       {
          onConsole?.Invoke($"HomeWorks.ProcessFeedback: {address} = {value}");
 
          foreach (var b in Lights.Where(x => x.isPlaced && x.Address == address))
          {
-            var wasUnknown = isConnected && b.euv(true);
-            if (b.euw(value) || wasUnknown)
+            var wasUnknown = isConnected && b.setAvailable(true);
+            if (b.setLevel(value) || wasUnknown)
                onUpdate?.Invoke(b);
          }
       }

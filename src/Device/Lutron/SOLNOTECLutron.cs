@@ -156,7 +156,7 @@ namespace SOLNOTEC.Device.Lutron
 				_pass = password ?? string.Empty;
 				LoginReset();
 				// Only devices reporting onlyAvailable are announced to the host.
-				foreach (LutronShade device in AllDevices.Where(d => d.onlyAvailable))
+				foreach (LutronShade device in AllDevices.Where(d => d.isListed))
 				{
 					onAdd?.Invoke(device);
 				}
@@ -261,7 +261,7 @@ namespace SOLNOTEC.Device.Lutron
 						if (!_groups.TryGetValue(areaId, out group)) { group = new LutronShade(this, areaId, true); _groups[areaId] = group; }
 						group.onConsole = onConsole;
 						group.onException = onException;
-						group.ProcessXmlFields(area.GetAttribute(Constants.XmlName), serial, desc, allBlinds, allLifts);
+						group.set(area.GetAttribute(Constants.XmlName), serial, desc, allLifts, allBlinds);
 					}
 					seenGroupIdsBatch.Add(areaId);
 				}
@@ -269,9 +269,9 @@ namespace SOLNOTEC.Device.Lutron
 				lock (_lockDevices)
 				{
 					// Entries missing from this import are kept in the dictionaries but flagged
-					// through ApplyXmlOverallStatus(false).
-					foreach (LutronShade shade in _shades.Values) shade.ApplyXmlOverallStatus(seenIds.Contains(shade.IntegrationID));
-					foreach (LutronShade group in _groups.Values) group.ApplyXmlOverallStatus(seenGroupIdsBatch.Contains(group.IntegrationID));
+					// through setListed(false).
+					foreach (LutronShade shade in _shades.Values) shade.setListed(seenIds.Contains(shade.IntegrationID));
+					foreach (LutronShade group in _groups.Values) group.setListed(seenGroupIdsBatch.Contains(group.IntegrationID));
 				}
 
 				onConsole?.Invoke(string.Format("ProcessLocalXmlImport :: Shades={0} | Groups={1} | skippedItems={2}", seenIds.Count, seenGroupIdsBatch.Count, skippedCount));
@@ -300,7 +300,7 @@ namespace SOLNOTEC.Device.Lutron
 				if (!_shades.TryGetValue(deviceId, out shade)) { shade = new LutronShade(this, deviceId, false); _shades[deviceId] = shade; }
 				shade.onConsole = onConsole;
 				shade.onException = onException;
-				shade.ProcessXmlFields(el.GetAttribute(Constants.XmlName), serial, el.GetAttribute(Constants.XmlDeviceType));
+				shade.set(el.GetAttribute(Constants.XmlName), serial, el.GetAttribute(Constants.XmlDeviceType));
 			}
 			seenIds.Add(deviceId);
 			return true;
@@ -477,29 +477,29 @@ namespace SOLNOTEC.Device.Lutron
 			return false;
 		}
 
-		internal void sendRaise(LutronShade shade, int position) {
+		internal void setPosition(LutronShade shade, int position) {
 			onConsole?.Invoke("sendRaise :: name: " + shade.Name + " || position: " + position);
 			sendTx(string.Format("#{0}={1},{2},{3}", GetCommandPrefix(shade), shade.IntegrationID, 1, position));
 			if (shade.isGroup)
 			{RefreshTimer(shade, true);}
 		}
 		
-		internal void sendLower(LutronShade shade, int position) {
+		internal void causeStateEvent(LutronShade shade, int position) {
 			onConsole?.Invoke("sendLower :: name: " + shade.Name + " || position: " + position);
 			sendTx(string.Format("#{0}={1},{2}", GetCommandPrefix(shade), shade.IntegrationID, position));
 			if (shade.isGroup) {RefreshTimer(shade, true);}
 		}
 
-		internal void sendTilt(LutronShade shade, int position) {
+		internal void setTilt(LutronShade shade, int position) {
 			onConsole?.Invoke("sendTilt :: name: " + shade.Name + " || position: " + position);
 			sendTx(string.Format("#{0}={1},{2},{3}", GetCommandPrefix(shade), shade.IntegrationID, shade.isGroup ? cGroupTilt : cTilt, position));
 			// The local tilt is updated straight away, without waiting for the controller to echo
 			// it.
-			if (shade.setTiltPosition(position))
+			if (shade.setTilt(position))
 			{onUpdate?.Invoke(shade);}
 		}
 		
-		internal void sendStop(LutronShade shade) {
+		internal void setPosition(LutronShade shade) {
 			onConsole?.Invoke("sendStop :: name: " + shade.Name);
 			sendTx(string.Format("#{0}={1},{2}", GetCommandPrefix(shade), shade.IntegrationID, shade.isGroup ? cGroupTiltStop : cTiltStop));
 			// A single shade is also asked for its tilt, so the position it stopped at gets
@@ -563,12 +563,12 @@ namespace SOLNOTEC.Device.Lutron
 				}
 				List<double> memberLevels = Shades
 					.Where(s => refGroup.Members.Contains(s.IntegrationID))
-					.Select(s => s.levelShade).ToList();
+					.Select(s => s.position * 100).ToList();
 				onConsole?.Invoke("ReadGroupChildren :: group: " + refGroup.Name + " || group.Members.Count: " + memberLevels.Count);
 				bool availableChanged = refGroup.setAvailable(true);
 				// Group level is the mean of the member levels, for example members at 20, 40 and
 				// 90 give 50.
-				bool levelChanged = memberLevels.Count > 0 && refGroup.setLevelShade(memberLevels.Average());
+				bool levelChanged = memberLevels.Count > 0 && refGroup.reportPosition(memberLevels.Average());
 				if (availableChanged || levelChanged)
 				{onUpdate?.Invoke(refGroup);}
 			}
@@ -845,8 +845,8 @@ namespace SOLNOTEC.Device.Lutron
 			if (shade == null) {return;}
 
 			bool available = value >= 0 && shade.setAvailable(true);
-			bool level = value >= 0 && shade.setLevelShade(value);
-			bool tilt = position >= 0 && shade.isBlind && shade.setTiltPosition(position);
+			bool level = value >= 0 && shade.reportPosition(value);
+			bool tilt = position >= 0 && shade.isBlind && shade.setTilt(position);
 			if (available || level || tilt) {onUpdate?.Invoke(shade);}
 			// A changed lift level schedules a delayed recomputation for every listed group that
 			// contains this shade or has no member list.
@@ -890,8 +890,8 @@ namespace SOLNOTEC.Device.Lutron
 			if (group == null) {return;}
 
 			bool available = level >= 0 && group.setAvailable(true);
-			bool liftLevel = level >= 0 && group.setLevelShade(level);
-			bool tilt = position >= 0 && group.isBlind && group.setTiltPosition(position);
+			bool liftLevel = level >= 0 && group.reportPosition(level);
+			bool tilt = position >= 0 && group.isBlind && group.setTilt(position);
 			if (available || liftLevel || tilt) {onUpdate?.Invoke(group);}
 		}
 

@@ -35,7 +35,7 @@ namespace SOLNOTEC.Device.Lutron
     readonly PCQueue<string> plaque = new PCQueue<string>("crl001", ThreadPriority.Normal, 100);
     readonly PCQueue<string> pulsar = new PCQueue<string>("crl002", ThreadPriority.Normal, 200);
     /// <summary>
-    /// Keyed by RadioRALight.addressOf(system, zone), so one zone number can exist once per system.
+    /// Keyed by RadioRALight.makeId(system, zone), so one zone number can exist once per system.
     /// </summary>
     readonly Dictionary<string, RadioRALight> muggle = new Dictionary<string, RadioRALight>();
     /// <summary>
@@ -58,8 +58,8 @@ namespace SOLNOTEC.Device.Lutron
     /// </summary>
     long PS0 = 0, PS1 = 0;
     /// <summary>
-    /// Indexed by system number 0 to 2 as returned by whichSys; isAvailable requires the entry to
-    /// be false.
+    /// Indexed by system number 0 to 2 as returned by whichSys; true while that system reports
+    /// offline, and isAvailable requires the entry to be false.
     /// </summary>
     readonly bool[] sysState = new bool[3];
     /// <summary>
@@ -706,7 +706,7 @@ namespace SOLNOTEC.Device.Lutron
         for (int i = 1; i <= Math.Min(zonesMax, A.Length); i++)
         {
           char state = A[i - 1];
-          string addr = RadioRALight.addressOf(S, i);
+          string addr = RadioRALight.makeId(S, i);
 
           muggle.TryGetValue(addr, out RadioRALight light);
 
@@ -747,7 +747,7 @@ namespace SOLNOTEC.Device.Lutron
           bool available = light.setAvailable(isAvailable(light));
 
           // Added or relisted lights get onAdd only, never onUpdate in the same pass.
-          if (light.setLevel(state == '1') || available)
+          if (light.feedbackOn(state == '1') || available)
             if (!adds.Contains(light))
               updates.Add(light);
         }
@@ -782,12 +782,12 @@ namespace SOLNOTEC.Device.Lutron
       RadioRALight light;
 
       lock (locker)
-        if (!muggle.TryGetValue(RadioRALight.addressOf(isBridged && S == 0 ? 1 : S, integrationID), out light))
+        if (!muggle.TryGetValue(RadioRALight.makeId(isBridged && S == 0 ? 1 : S, integrationID), out light))
           return;
 
       // CHG counts as on; other codes are ignored.
       if (code == "ON" || code == "CHG" || code == "OFF")
-        if (light.setLevel(code != "OFF"))
+        if (light.feedbackOn(code != "OFF"))
           onUpdate?.Invoke(light);
     }
 
@@ -805,10 +805,10 @@ namespace SOLNOTEC.Device.Lutron
       lock (locker)
       {
         // Only a change re-evaluates lights; an offline report also asks for fresh status.
-        if (online == sysState[S])
+        if (online != sysState[S])
           return;
 
-        sysState[S] = online;
+        sysState[S] = !online;
       }
 
       notifyCommsFault();
@@ -882,7 +882,7 @@ namespace SOLNOTEC.Device.Lutron
 
     void tapRx(byte[] x0)
     {
-      byte[] x1 = SOLNOTECLutron.filter(tcp, x0, onConsole);
+      byte[] x1 = SOLNOTECLutron.StripTelnetCommands(tcp, x0, onConsole);
 
       // When filtering leaves nothing, no parsing happens; the bytes are decoded as ASCII.
       if (x1.Length != 0)

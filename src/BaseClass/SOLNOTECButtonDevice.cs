@@ -1,0 +1,6 @@
+namespace SOLNOTEC.BaseClass
+{
+    public class SOLNOTECButtonDevice : SOLNOTECBaseDevice
+    {
+    }
+}

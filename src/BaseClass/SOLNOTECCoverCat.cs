@@ -1,0 +1,9 @@
+namespace SOLNOTEC.BaseClass
+{
+    public enum SOLNOTECCoverCat
+    {
+        shade,
+        curtain,
+        garagedoor
+    }
+}

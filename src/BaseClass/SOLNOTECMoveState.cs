@@ -1,0 +1,9 @@
+namespace SOLNOTEC.BaseClass
+{
+    public enum SOLNOTECMoveState
+    {
+        closed,
+        open,
+        interrupted
+    }
+}
