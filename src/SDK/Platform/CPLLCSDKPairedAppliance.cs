@@ -23,6 +23,27 @@ namespace SOLNOTEC.SDK.Platform
         /// </summary>
         public Action<CPLLCSDKPairedAppliance> onApplied;
 
+        public CPLLCSDKPairedAppliance(CPLLCSDKPlatform owner, SOLNOTECApplianceDevice device, bool testing = false)
+            : base(owner, device.ID)
+        {
+            Device = device;
+            myDevice = device;
+            Base = this;
+            Entity = this;
+            disposeWrapper = () => SDKDevice?.Dispose();
+
+            _module = "solnotecSDKPairedAppliance";
+            isTesting = testing;
+            Settings.isTesting = testing;
+            UxCategory = DeviceUxCategory.Appliance;
+
+            Settings.isDevice = true;
+            formatDevice(device.Name, out Settings.uiTitle, out Settings.coverType);
+
+            SDKDevice = new CPLLCSDKDeviceAppliance(Base, myDevice);
+            SDKDevice.establishAttributes(ApplyConfigurationItems);
+            SDKDevice.establishProperties();
+        }
 
         SOLNOTECApplianceDevice myDevice { get => _myDevice; set => _myDevice = value; }
         CPLLCSDKDeviceAppliance SDKDevice { get => _SDKDevice; set => _SDKDevice = value; }

@@ -16,6 +16,27 @@ namespace SOLNOTEC.SDK.Platform
         SOLNOTECRelayDevice _myDevice;
         CPLLCSDKDeviceRelay _SDKDevice;
 
+        public CPLLCSDKPairedBinarySensor(CPLLCSDKPlatform owner, SOLNOTECRelayDevice device, bool testing = false)
+            : base(owner, device.ID)
+        {
+            Device = device;
+            myDevice = device;
+            Base = this;
+            Entity = this;
+            disposeWrapper = () => SDKDevice?.Dispose();
+
+            _module = "solnotecSDKPairedSensor";
+            isTesting = testing;
+            Settings.isTesting = testing;
+            UxCategory = DeviceUxCategory.Sensor;
+
+            Settings.isDevice = true;
+
+            SDKDevice = new CPLLCSDKDeviceRelay(Base, myDevice);
+            SDKDevice.establishAttributes(ApplyConfigurationItems);
+            SDKDevice.establishProperties();
+        }
+
        
 
         SOLNOTECRelayDevice myDevice { get => _myDevice; set => _myDevice = value; }

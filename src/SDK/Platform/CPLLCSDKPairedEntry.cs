@@ -106,7 +106,7 @@ namespace SOLNOTEC.SDK.Platform
                
                 RaiseDefinitionChangedEvent();
                 onEnd();
-                SDKDevice.Update();
+                SDKDevice.update();
 
                 if (myDevice.hasPolling) myDevice.pollingUpdate();
 
@@ -120,7 +120,7 @@ namespace SOLNOTEC.SDK.Platform
 
         public override void Update()
         {
-            SDKDevice.Update();
+            SDKDevice.update();
 
         }
       
@@ -130,7 +130,7 @@ namespace SOLNOTEC.SDK.Platform
         /// </summary>
         public override void onUpdate()
         {
-            SDKDevice.Update();
+            SDKDevice.update();
         }
         #endregion
         void disposeSDK()
