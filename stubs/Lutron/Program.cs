@@ -2,7 +2,7 @@
 //   radiora   [--host H] [--port P] [--zones MAP0[,MAP1[,MAP2]]]
 //   homeworks [--host H] [--port P] [--name N] [--user U --password W]
 //   shades    [--host H] [--port P] --user U --password W [--xml FILE (default: the copy beside the program)]
-// It prints the port it listens on and runs until Ctrl-C or standard input closes. The radiora
+// It prints the port it listens on and runs until Ctrl-C or until it is stopped. The radiora
 // stand-in also reads lines "zone SYSTEM ZONE on|off" and "sys SYSTEM online|offline".
 using System;
 using System.Collections.Generic;
@@ -49,23 +49,25 @@ namespace LutronStandIns
                 e.Cancel = true;
                 done.Set();
             };
-            new Thread(() =>
+            if (device is RadioRARepeater r)
             {
-                string line;
-                while ((line = Console.In.ReadLine()) != null)
+                new Thread(() =>
                 {
-                    string[] w = line.Trim().Split(' ');
-                    if (device is RadioRARepeater r && w.Length > 3 && w[0] == "zone")
+                    string line;
+                    while ((line = Console.In.ReadLine()) != null)
                     {
-                        r.SetZone(int.Parse(w[1]), int.Parse(w[2]), w[3] == "on");
+                        string[] w = line.Trim().Split(' ');
+                        if (w.Length > 3 && w[0] == "zone")
+                        {
+                            r.SetZone(int.Parse(w[1]), int.Parse(w[2]), w[3] == "on");
+                        }
+                        else if (w.Length > 2 && w[0] == "sys")
+                        {
+                            r.SetSystemOnline(int.Parse(w[1]), w[2] == "online");
+                        }
                     }
-                    else if (device is RadioRARepeater r2 && w.Length > 2 && w[0] == "sys")
-                    {
-                        r2.SetSystemOnline(int.Parse(w[1]), w[2] == "online");
-                    }
-                }
-                done.Set();
-            }) { IsBackground = true }.Start();
+                }) { IsBackground = true }.Start();
+            }
             done.Wait();
             device.Dispose();
             return 0;
