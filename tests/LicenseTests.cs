@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Text.RegularExpressions;
-using System.Threading;
 using SOLNOTEC;
 using SOLNOTEC.License;
 using Xunit;
@@ -161,12 +159,6 @@ namespace SOLNOTEC.Tests
 
     public class DebugSwitchTests
     {
-        static bool Eventually(Func<bool> condition)
-        {
-            for (int i = 0; i < 100 && !condition(); i++) Thread.Sleep(100);
-            return condition();
-        }
-
         [Fact]
         public void AtStartLogsFromTheBeginningToTheDisplay()
         {
@@ -200,13 +192,13 @@ namespace SOLNOTEC.Tests
                     Assert.False(debug.isOn);
 
                     File.WriteAllText(flag, string.Empty);
-                    Assert.True(Eventually(() => debug.isOn));
-                    Assert.True(Eventually(() => { lock (changes) return changes.SequenceEqual(new[] { true }); }));
+                    Poll.Until(() => debug.isOn, "the flag turning it on");
+                    Poll.Until(() => { lock (changes) return changes.SequenceEqual(new[] { true }); }, "onChanged");
                     debug.Log("after");
                     Assert.Equal(new[] { false, true }, new[] { "before", "after" }.Select(m => shown.Any(x => x.EndsWith(m))));
 
                     File.Delete(flag);
-                    Assert.True(Eventually(() => !debug.isOn));
+                    Poll.Until(() => !debug.isOn, "the flag turning it off");
                 }
                 using (SOLNOTECDebugSwitch polled = new SOLNOTECDebugSwitch(typeof(DebugSwitchTests).Assembly, "test", false))
                 {

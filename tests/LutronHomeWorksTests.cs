@@ -41,10 +41,10 @@ namespace SOLNOTEC.Tests
         /// <summary>A logged-in link with a dimmer at Address that has reported its level.</summary>
         HomeWorksLight Placed(SOLNOTECHomeWorks hw, string type = HomeWorksLight.cDimmer)
         {
-            LutronPoll.Until(() => hw.isConnected, "login");
+            Poll.Until(() => hw.isConnected, "login");
             HomeWorksLight light = hw.Lights[0];
             Assert.Equal(string.Empty, light.setAddress("[1:4:12]", type));
-            LutronPoll.Until(() => light.isAvailable, "the light's first report");
+            Poll.Until(() => light.isAvailable, "the light's first report");
             return light;
         }
 
@@ -54,7 +54,7 @@ namespace SOLNOTEC.Tests
             using (HomeWorksProcessor processor = Processor(true))
             using (SOLNOTECHomeWorks hw = Linked(processor, User, Password, 1))
             {
-                LutronPoll.Until(() => hw.isConnected, "GNET>");
+                Poll.Until(() => hw.isConnected, "GNET>");
                 Assert.Contains(User + " " + Password, processor.Received);
             }
         }
@@ -65,7 +65,7 @@ namespace SOLNOTEC.Tests
             using (HomeWorksProcessor processor = Processor(false))
             using (SOLNOTECHomeWorks hw = Linked(processor, "", "", 1))
             {
-                LutronPoll.Until(() => hw.isConnected, "the banner");
+                Poll.Until(() => hw.isConnected, "the banner");
                 Assert.Equal(string.Empty, processor.Received[0]);
             }
         }
@@ -79,7 +79,7 @@ namespace SOLNOTEC.Tests
                 bool invalid = false;
                 hw.onInvalidLogin = () => invalid = true;
                 Assert.True(hw.Link("127.0.0.1", processor.Port, User, "wrong", 1));
-                LutronPoll.Until(() => invalid, "onInvalidLogin");
+                Poll.Until(() => invalid, "onInvalidLogin");
                 Assert.False(hw.isConnected);
             }
         }
@@ -91,7 +91,7 @@ namespace SOLNOTEC.Tests
             using (SOLNOTECHomeWorks hw = Linked(processor, User, Password, 3))
             {
                 Assert.Equal(new[] { 1, 2, 3 }, added.Cast<HomeWorksLight>().Select(l => l.Number));
-                LutronPoll.Until(() => hw.isConnected, "login");
+                Poll.Until(() => hw.isConnected, "login");
                 hw.Link("127.0.0.1", processor.Port, User, Password, 2);
                 HomeWorksLight third = hw.Lights.Single(l => l.Number == 3);
                 Assert.False(third.isListed);
@@ -144,7 +144,7 @@ namespace SOLNOTEC.Tests
                 Assert.Equal(HomeWorksLight.cSwitch, light.Model);
                 light.I = 0.37;
                 light.setI();
-                LutronPoll.Until(() => processor.Level(Address) == 100, "FADEDIM 100");
+                Poll.Until(() => processor.Level(Address) == 100, "FADEDIM 100");
                 Assert.Contains("FADEDIM,100,0,,," + Address, processor.Received);
             }
         }
@@ -159,7 +159,7 @@ namespace SOLNOTEC.Tests
                 light.I = 0.5;
                 light.TT = 1500;
                 light.setI();
-                LutronPoll.Until(() => processor.Level(Address) == 50, "FADEDIM");
+                Poll.Until(() => processor.Level(Address) == 50, "FADEDIM");
                 Assert.Contains("FADEDIM,50,2,,," + Address, processor.Received);
                 Assert.Equal(50, light.Level);
                 Assert.True(light.isOn);
@@ -175,7 +175,7 @@ namespace SOLNOTEC.Tests
                 HomeWorksLight light = Placed(hw);
                 processor.SetLevel(Address, 75);
                 hw.refresh();
-                LutronPoll.Until(() => light.Level == 75, "~OUTPUT 75");
+                Poll.Until(() => light.Level == 75, "~OUTPUT 75");
             }
         }
 

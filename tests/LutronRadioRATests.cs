@@ -32,7 +32,7 @@ namespace SOLNOTEC.Tests
         RadioRALight Linked(SOLNOTECRadioRA radio, RadioRARepeater repeater)
         {
             Assert.True(radio.Link("127.0.0.1", repeater.Port));
-            LutronPoll.Until(() => radio.Lights.Count == 1 && radio.Lights[0].isAvailable, "the zone's light");
+            Poll.Until(() => radio.Lights.Count == 1 && radio.Lights[0].isAvailable, "the zone's light");
             return radio.Lights[0];
         }
 
@@ -43,7 +43,7 @@ namespace SOLNOTEC.Tests
             using (SOLNOTECRadioRA radio = Radio())
             {
                 RadioRALight light = Linked(radio, repeater);
-                LutronPoll.Until(() => added.Count == 1, "onAdd");
+                Poll.Until(() => added.Count == 1, "onAdd");
                 Assert.Same(light, added[0]);
                 Assert.Equal(new[] { 0, 2 }, new[] { light.SystemNumber, light.Zone });
                 Assert.True(light.isOn);
@@ -59,7 +59,7 @@ namespace SOLNOTEC.Tests
             {
                 RadioRALight light = Linked(radio, repeater);
                 repeater.SetZone(0, 2, false);
-                LutronPoll.Until(() => !light.isOn && light.Level == 0, "LZC off");
+                Poll.Until(() => !light.isOn && light.Level == 0, "LZC off");
             }
         }
 
@@ -79,9 +79,9 @@ namespace SOLNOTEC.Tests
                     }
                 };
                 repeater.SetSystemOnline(0, false);
-                LutronPoll.Until(() => !light.isAvailable, "offline");
+                Poll.Until(() => !light.isAvailable, "offline");
                 repeater.SetSystemOnline(0, true);
-                LutronPoll.Until(() => light.isAvailable, "online");
+                Poll.Until(() => light.isAvailable, "online");
                 lock (updates)
                 {
                     Assert.Equal(2, updates.Count(d => d == light));
@@ -100,7 +100,7 @@ namespace SOLNOTEC.Tests
                 light.setI();
                 Assert.Equal(50, light.Level);
                 // The command text is a hidden string: the stand-in table gives its number.
-                LutronPoll.Until(() => repeater.Received.Contains(ap.lp(293913434)), "the level command");
+                Poll.Until(() => repeater.Received.Contains(ap.lp(293913434)), "the level command");
             }
         }
 
@@ -113,7 +113,7 @@ namespace SOLNOTEC.Tests
                 RadioRALight light = Linked(radio, repeater);
                 repeater.SetMap(0, "X0");
                 radio.refresh();
-                LutronPoll.Until(() => !light.isOn, "the refreshed map");
+                Poll.Until(() => !light.isOn, "the refreshed map");
             }
         }
 
@@ -127,11 +127,11 @@ namespace SOLNOTEC.Tests
                 // Zone 1 keeps system 0 in the report; zone 2 is absent.
                 repeater.SetMap(0, "1X");
                 radio.refresh();
-                LutronPoll.Until(() => !light.isListed && !light.isAvailable, "unlisted");
+                Poll.Until(() => !light.isListed && !light.isAvailable, "unlisted");
                 light.setOn();
                 repeater.SetMap(0, "X1");
                 radio.refresh();
-                LutronPoll.Until(() => light.isListed && light.isAvailable && added.Count == 2, "relisted with onAdd");
+                Poll.Until(() => light.isListed && light.isAvailable && added.Count == 2, "relisted with onAdd");
                 // An unlisted light sends nothing.
                 Assert.DoesNotContain(ap.lp(293913434), repeater.Received);
             }
@@ -146,10 +146,10 @@ namespace SOLNOTEC.Tests
                 repeater.onSerial = radio.Received;
                 radio.onSend = repeater.Receive;
                 Assert.True(radio.LinkSerial());
-                LutronPoll.Until(() => added.Count == 1 && added[0].isAvailable, "the zone's light");
+                Poll.Until(() => added.Count == 1 && added[0].isAvailable, "the zone's light");
                 Assert.True(radio.isSerial);
                 repeater.SetZone(0, 2, false);
-                LutronPoll.Until(() => !added[0].isOn, "LZC over the serial path");
+                Poll.Until(() => !added[0].isOn, "LZC over the serial path");
             }
         }
 
@@ -164,7 +164,7 @@ namespace SOLNOTEC.Tests
                 radio.UnLink();
                 Assert.False(light.isAvailable);
                 Assert.False(radio.isConnected);
-                LutronPoll.Until(() => repeater.Connections == 0, "the closed connection");
+                Poll.Until(() => repeater.Connections == 0, "the closed connection");
             }
         }
     }

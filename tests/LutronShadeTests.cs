@@ -29,7 +29,7 @@ namespace SOLNOTEC.Tests
             Assert.True(lutron.Link(host, controller.Port, User, password));
             if (password == Password)
             {
-                LutronPoll.Until(() => lutron.isLoggedIn && lutron.Shades.All(s => s.isAvailable), "login and first reports");
+                Poll.Until(() => lutron.isLoggedIn && lutron.Shades.All(s => s.isAvailable), "login and first reports");
             }
             return lutron;
         }
@@ -61,14 +61,14 @@ namespace SOLNOTEC.Tests
             {
                 LutronShade shade = Shade(lutron, 11);
                 shade.setOpen();
-                LutronPoll.Until(() => shade.state == SOLNOTECMoveState.open && controller.Level(11) == 100, "open");
+                Poll.Until(() => shade.state == SOLNOTECMoveState.open && controller.Level(11) == 100, "open");
                 shade.setPosition(0.3);
-                LutronPoll.Until(() => Math.Abs(shade.position - 0.3) < 0.001 && controller.Level(11) == 30, "position 30");
+                Poll.Until(() => Math.Abs(shade.position - 0.3) < 0.001 && controller.Level(11) == 30, "position 30");
                 Assert.Equal(SOLNOTECMoveState.interrupted, shade.state);
                 shade.setClose();
-                LutronPoll.Until(() => shade.state == SOLNOTECMoveState.closed && controller.Level(11) == 0, "closed");
+                Poll.Until(() => shade.state == SOLNOTECMoveState.closed && controller.Level(11) == 0, "closed");
                 shade.setStop();
-                LutronPoll.Until(() => controller.Received.Contains("#?=11,4"), "stop");
+                Poll.Until(() => controller.Received.Contains("#?=11,4"), "stop");
             }
         }
 
@@ -83,13 +83,13 @@ namespace SOLNOTEC.Tests
                 LutronShade shade = Shade(lutron, 13);
                 shade.setBlind(true);
                 shade.setTiltPosition(0.5);
-                LutronPoll.Until(() => controller.Tilt(13) == 25, "tilt 25");
+                Poll.Until(() => controller.Tilt(13) == 25, "tilt 25");
                 Assert.Equal(0.5, shade.tilt, 3);
                 shade.setStop();
-                LutronPoll.Until(() => controller.Received.Contains("#?=13,13") && controller.Received.Contains("?,13,9"), "tilt stop");
+                Poll.Until(() => controller.Received.Contains("#?=13,13") && controller.Received.Contains("?,13,9"), "tilt stop");
                 controller.Set(13, 0, 10);
                 lutron.refresh();
-                LutronPoll.Until(() => Math.Abs(shade.tilt - 0.2) < 0.001, "tilt report 10");
+                Poll.Until(() => Math.Abs(shade.tilt - 0.2) < 0.001, "tilt report 10");
             }
         }
 
@@ -101,10 +101,10 @@ namespace SOLNOTEC.Tests
             {
                 LutronShade kitchen = lutron.Groups.Single(g => g.IntegrationID == 21), left = Shade(lutron, 11), right = Shade(lutron, 12);
                 kitchen.setOpen();
-                LutronPoll.Until(() => left.position == 1 && right.position == 1 && kitchen.position == 1, "the group open");
+                Poll.Until(() => left.position == 1 && right.position == 1 && kitchen.position == 1, "the group open");
                 Assert.Contains("#:=21,2", controller.Received);
                 right.setClose();
-                LutronPoll.Until(() => right.position == 0 && Math.Abs(kitchen.position - 0.5) < 0.001, "the group at the members' mean");
+                Poll.Until(() => right.position == 0 && Math.Abs(kitchen.position - 0.5) < 0.001, "the group at the members' mean");
                 Assert.Equal(SOLNOTECMoveState.interrupted, kitchen.state);
             }
         }
@@ -117,7 +117,7 @@ namespace SOLNOTEC.Tests
             {
                 controller.Set(14, 40, 0);
                 lutron.refresh();
-                LutronPoll.Until(() => Math.Abs(Shade(lutron, 14).position - 0.4) < 0.001, "level 40");
+                Poll.Until(() => Math.Abs(Shade(lutron, 14).position - 0.4) < 0.001, "level 40");
             }
         }
 
@@ -141,7 +141,7 @@ namespace SOLNOTEC.Tests
                 bool invalid = false;
                 lutron.onInvalidLogin = () => invalid = true;
                 Assert.True(lutron.Link("127.0.31.7", controller.Port, User, "wrong"));
-                LutronPoll.Until(() => invalid, "onInvalidLogin");
+                Poll.Until(() => invalid, "onInvalidLogin");
                 Assert.False(lutron.isLoggedIn);
             }
         }

@@ -94,7 +94,7 @@ namespace SOLNOTEC.SDK.Platform
                 return null;
             }
             base.ApplyConfigurationItems(action, stepId, values);
-            // The wrapper is built only when eDict is empty. Here Update() runs after onEnd(), not
+            // The wrapper is built only when eDict is empty. Here update() runs after onEnd(), not
             // before the definition-changed event as the binary sensor does. A poll then follows
             // for devices with polling.
             if (eDict.Count == 0)
@@ -125,7 +125,7 @@ namespace SOLNOTEC.SDK.Platform
         }
       
         /// <summary>
-        /// This calls the same Update() as the Update override. No separate initialize step is
+        /// This calls the same update() as the Update override. No separate initialize step is
         /// overridden in this class.
         /// </summary>
         public override void onUpdate()

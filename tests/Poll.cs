@@ -5,8 +5,8 @@ using Xunit;
 
 namespace SOLNOTEC.Tests
 {
-    /// <summary>Bounded waits for the Lutron driver tests.</summary>
-    static class LutronPoll
+    /// <summary>Bounded waits for the tests.</summary>
+    static class Poll
     {
         /// <summary>Waits until the condition holds, at most 10 seconds, then asserts it.</summary>
         public static void Until(Func<bool> condition, string what)
