@@ -94,18 +94,18 @@ namespace SOLNOTEC.Tests
         }
 
         [Fact]
-        public void GroupCommandsMoveTheMembersAndTheGroupLevelFollowsThem()
+        public void AnImportedGroupMovesToAPositionWithItsMembers()
         {
             using (ShadeController controller = Controller("127.0.31.4"))
             using (SOLNOTECLutron lutron = Linked(controller, "127.0.31.4"))
             {
-                LutronShade kitchen = lutron.Groups.Single(g => g.IntegrationID == 21), left = Shade(lutron, 11), right = Shade(lutron, 12);
-                kitchen.setOpen();
-                Poll.Until(() => left.position == 1 && right.position == 1 && kitchen.position == 1, "the group open");
-                Assert.Contains("#:=21,2", controller.Received);
+                LutronShade bedroom = lutron.Groups.Single(g => g.IntegrationID == 22), left = Shade(lutron, 13), right = Shade(lutron, 14);
+                bedroom.setPosition(0.5);
+                Poll.Until(() => controller.Received.Contains("#:=22,1,50"), "the group command");
+                Poll.Until(() => left.position == 0.5 && right.position == 0.5 && bedroom.position == 0.5, "members and group at 50");
                 right.setClose();
-                Poll.Until(() => right.position == 0 && Math.Abs(kitchen.position - 0.5) < 0.001, "the group at the members' mean");
-                Assert.Equal(SOLNOTECMoveState.interrupted, kitchen.state);
+                Poll.Until(() => right.position == 0 && Math.Abs(bedroom.position - 0.25) < 0.001, "the group at the members' mean");
+                Assert.Equal(SOLNOTECMoveState.interrupted, bedroom.state);
             }
         }
 

@@ -261,7 +261,7 @@ namespace SOLNOTEC.Device.Lutron
 						if (!_groups.TryGetValue(areaId, out group)) { group = new LutronShade(this, areaId, true); _groups[areaId] = group; }
 						group.onConsole = onConsole;
 						group.onException = onException;
-						group.set(area.GetAttribute(Constants.XmlName), serial, desc, allLifts, allBlinds);
+						group.set(area.GetAttribute(Constants.XmlName), serial, desc, allBlinds, allLifts);
 					}
 					seenGroupIdsBatch.Add(areaId);
 				}
