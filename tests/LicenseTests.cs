@@ -173,7 +173,7 @@ namespace SOLNOTEC.Tests
         }
 
         [Fact]
-        public void AFlagFileTurnsItOnAndAlsoOnIsPolled()
+        public void FlagFilesTurnItOnAndOffAndAlsoOnIsPolled()
         {
             string folder = Path.GetFullPath(ap.lp(293913597));
             string flag = Path.Combine(folder, typeof(DebugSwitchTests).Assembly.GetName().Name);
@@ -199,6 +199,17 @@ namespace SOLNOTEC.Tests
 
                     File.Delete(flag);
                     Poll.Until(() => !debug.isOn, "the flag turning it off");
+                    Poll.Until(() => { lock (changes) return changes.SequenceEqual(new[] { true, false }); }, "onChanged(false)");
+                    debug.Log("gone");
+                    Assert.DoesNotContain(shown, x => x.EndsWith("gone"));
+                }
+                File.WriteAllText(flag, string.Empty);
+                using (SOLNOTECDebugSwitch early = new SOLNOTECDebugSwitch(typeof(DebugSwitchTests).Assembly, "test", false))
+                {
+                    bool turnedOn = false;
+                    early.onChanged = x => turnedOn = x;
+                    early.Start();
+                    Assert.True(early.isOn && turnedOn);
                 }
                 using (SOLNOTECDebugSwitch polled = new SOLNOTECDebugSwitch(typeof(DebugSwitchTests).Assembly, "test", false))
                 {

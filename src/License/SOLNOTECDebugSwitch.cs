@@ -121,7 +121,7 @@ namespace SOLNOTEC.License {
                 if (state == isOn) return;
                 CrestronConsole.PrintLine(module + ap.lp(293921055) + driverVersion + ap.lp(293913707) + (state ? ap.lp(293921244) : ap.lp(293921234)));
                 setOn(state);
-                if (state) startLogging();
+                if (state) startLogging(); else Logger.Stop();
             }
             // onChanged is raised outside the lock.
             onChanged?.Invoke(state);

@@ -31,7 +31,7 @@ namespace SOLNOTEC.Support
 
         public bool isSet => set;
 
-        /// <summary>Reads the current state (without calling onChanged) and starts watching.</summary>
+        /// <summary>Reads the current state, calls onChanged(true) when the file is there, and starts watching.</summary>
         public void Start()
         {
             lock (sync)
@@ -43,6 +43,10 @@ namespace SOLNOTEC.Support
                 set = File.Exists(path);
                 Watch();
                 poll = new Timer(_ => Check(), null, 1000, 1000);
+                if (set)
+                {
+                    onChanged?.Invoke(true);
+                }
             }
         }
 
