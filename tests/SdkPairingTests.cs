@@ -31,6 +31,27 @@ namespace SOLNOTEC.Tests
             public override void setPress(int index, string[] values) => presses.Add((index, values));
         }
 
+        /// <summary>
+        /// A cover that reports its new state to the platform at once, inside the command.
+        /// </summary>
+        class Door : SOLNOTECCoverDevice
+        {
+            readonly CPLLCSDKPlatform platform;
+            public Door(CPLLCSDKPlatform platform) => this.platform = platform;
+            void report(SOLNOTECMoveState now)
+            {
+                state = now;
+                platform.update(this);
+            }
+            public override void setOpen() => report(SOLNOTECMoveState.open);
+            public override void setClose() => report(SOLNOTECMoveState.closed);
+            public override void setStop() { }
+            public override void setPosition(double value) { }
+            public override void setTiltOpen() { }
+            public override void setTiltClose() { }
+            public override void setTiltPosition(double value) { }
+        }
+
         readonly CPLLCSDKPlatform platform = new CPLLCSDKPlatform();
 
         static ConfigurationItemErrors apply(ReflectedAttributeDriverEntity entity, Dictionary<string, DriverEntityValue?> values = null)
@@ -88,6 +109,14 @@ namespace SOLNOTEC.Tests
             Assert.Equal("closed", pCurtain.Properties["state"]);
             Assert.Equal("Close", pCurtain.Properties["display"]);
             Assert.True(pCurtain.ExecuteCommand("stop"));
+
+            var door = new Door(platform) { ID = "d1", Name = "Door", Category = SOLNOTECCoverCat.curtain, state = SOLNOTECMoveState.open };
+            var pDoor = new CPLLCSDKPairedCover(platform, door, true);
+            pDoor.Link();
+            Assert.Null(apply(pDoor));
+            Assert.True(pDoor.ExecuteCommand("close"));
+            Assert.Equal("closed", pDoor.Properties["state"]);
+            Assert.Equal("Close", pDoor.Properties["display"]);
         }
 
         [Fact]
@@ -110,11 +139,11 @@ namespace SOLNOTEC.Tests
         }
 
         [Fact]
-        public void EntryPublishesGarageDoorAndWindowStatesAndEvents()
+        public void EntryOpensAndClosesAGarageDoorAndPublishesStatesAndEvents()
         {
             using var lutron = new SOLNOTECLutron();
-            var garage = new LutronShade(lutron, 3) { Name = "Garage", Category = SOLNOTECCoverCat.garagedoor, hasTransition = false, hasPosition = true };
-            var window = new LutronShade(lutron, 4) { Name = "Window" };
+            var garage = new Door(platform) { ID = "g1", Name = "Garage", Category = SOLNOTECCoverCat.garagedoor };
+            var window = new LutronShade(lutron, 4) { Name = "Window", hasPosition = true };
             var pGarage = new CPLLCSDKPairedEntry(platform, garage);
             var pWindow = new CPLLCSDKPairedEntry(platform, window);
             Assert.Equal(DeviceUxCategory.GarageDoor, pGarage.UxCategory);
@@ -127,21 +156,18 @@ namespace SOLNOTEC.Tests
             Assert.Null(apply(pGarage));
             Assert.Null(apply(pWindow));
             Assert.False(pGarage.Properties.ContainsKey("coverType"));
-            Assert.True(pGarage.ExecuteCommand("position", 0.5));
 
-            garage.reportPosition(100);
-            platform.update(garage);
-            garage.reportPosition(50);
-            platform.update(garage);
+            Assert.True(pGarage.ExecuteCommand("open"));
             Assert.Equal("open", pGarage.Properties["state"]);
-            Assert.Equal(0.5, (double)pGarage.Properties["position"], 3);
-            garage.reportPosition(0);
-            platform.update(garage);
+            Assert.True(pGarage.ExecuteCommand("close"));
+            Assert.Equal("closed", pGarage.Properties["state"]);
             Assert.Equal(new[] { "opened", "closed" }, raised.Select(e => e.name));
 
+            Assert.True(pWindow.ExecuteCommand("position", 0.5));
             window.reportPosition(50);
             platform.update(window);
             Assert.Equal("interrupted", pWindow.Properties["state"]);
+            Assert.Equal(0.5, (double)pWindow.Properties["position"], 3);
         }
 
         [Fact]
@@ -163,9 +189,9 @@ namespace SOLNOTEC.Tests
         }
 
         [Fact]
-        public void ButtonTriggerAndClickRaiseTriggered()
+        public void ButtonTriggerAndClickRaiseTriggeredAndOfflineReachesTheHost()
         {
-            var button = new SOLNOTECButtonDevice { ID = "b1", Name = "Doorbell" };
+            var button = new SOLNOTECButtonDevice { ID = "b1", Name = "Doorbell", isAvailable = true };
             var paired = new CPLLCSDKPairedButton(platform, button);
             paired.Link();
             Assert.Null(apply(paired));
@@ -175,13 +201,18 @@ namespace SOLNOTEC.Tests
             Assert.True(paired.ExecuteCommand("click"));
 
             Assert.Equal(new[] { "triggered", "triggered" }, raised.Select(e => e.name));
+
+            Assert.Equal(true, paired.Properties["available"]);
+            button.isAvailable = false;
+            platform.update(button);
+            Assert.Equal(false, paired.Properties["available"]);
         }
 
         [Fact]
         public void ButtonListPressesReachTheDeviceAndInterlockKeepsCurrent()
         {
             var items = new List<string[]> { new[] { "Movie", "m1" }, new string[0] };
-            var device = new ListDevice { ID = "l1", Name = "Scenes" };
+            var device = new ListDevice { ID = "l1", Name = "Scenes", isAvailable = true };
             var paired = new CPLLCSDKPairedButtonList(platform, device, "open", "Scene", null, 3, false, items);
             paired.Link();
             Assert.Null(apply(paired));
@@ -195,6 +226,9 @@ namespace SOLNOTEC.Tests
             Assert.Equal(new[] { "Movie", "m1" }, device.presses[0].values);
             Assert.Equal(1, device.presses[1].index);
             Assert.Empty(device.presses[1].values);
+            device.isAvailable = false;
+            platform.update(device);
+            Assert.Equal(false, paired.Properties["available"]);
 
             var modes = new ListDevice { ID = "l2", Name = "Modes" };
             var interlock = new CPLLCSDKPairedButtonList(platform, modes, "open", "Mode", "Movie", 2, false, items);

@@ -18,6 +18,11 @@ namespace SOLNOTEC.SDK.Device
             if (owner.Settings.hasClick) command("click", _ => triggerEvent());
         }
 
+        public override void updateUI()
+        {
+            update();
+        }
+
         public void triggerEvent()
         {
             raise("triggered");

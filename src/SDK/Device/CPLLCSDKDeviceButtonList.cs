@@ -64,6 +64,7 @@ namespace SOLNOTEC.SDK.Device
 
         public override void updateUI()
         {
+            update();
             if (owner.Settings.hasUi) _list.publish();
         }
     }

@@ -24,16 +24,16 @@ namespace SOLNOTEC.SDK.Device
 
         public override void establishActions()
         {
-            if (owner.Settings.hasOpen) command("open", _ => move(tri.setOpen, owner.Settings.uiOpenFeedback));
-            if (owner.Settings.hasClose) command("close", _ => move(tri.setClose, owner.Settings.uiCloseFeedback));
+            command("open", _ => move(tri.setOpen, owner.Settings.uiOpenFeedback));
+            command("close", _ => move(tri.setClose, owner.Settings.uiCloseFeedback));
             if (tri.hasStop) command("stop", _ => tri.setStop());
         }
 
         void move(Action action, string text)
         {
-            action();
             feedback = text;
             updateUI();
+            action();
         }
 
         public override void update()
