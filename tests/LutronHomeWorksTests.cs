@@ -14,8 +14,8 @@ namespace SOLNOTEC.Tests
         readonly List<SOLNOTECBaseDevice> added = new List<SOLNOTECBaseDevice>();
         readonly List<SOLNOTECBaseDevice> updated = new List<SOLNOTECBaseDevice>();
 
-        static HomeWorksProcessor Processor(bool login) =>
-            new HomeWorksProcessor("127.0.0.1", 0, "QSE", login ? User : "", login ? Password : "");
+        static HomeWorksProcessor Processor(bool login, string name = "QSE") =>
+            new HomeWorksProcessor("127.0.0.1", 0, name, login ? User : "", login ? Password : "");
 
         SOLNOTECHomeWorks Linked(HomeWorksProcessor processor, string user, string password, int lights)
         {
@@ -48,10 +48,13 @@ namespace SOLNOTEC.Tests
             return light;
         }
 
-        [Fact]
-        public void LinkWithLoginGoesLive()
+        /// <summary>A processor without a name sends a bare login prompt.</summary>
+        [Theory]
+        [InlineData("QSE")]
+        [InlineData("")]
+        public void LinkWithLoginGoesLive(string name)
         {
-            using (HomeWorksProcessor processor = Processor(true))
+            using (HomeWorksProcessor processor = Processor(true, name))
             using (SOLNOTECHomeWorks hw = Linked(processor, User, Password, 1))
             {
                 Poll.Until(() => hw.isConnected, "GNET>");

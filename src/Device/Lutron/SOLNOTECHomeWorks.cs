@@ -645,7 +645,7 @@ namespace SOLNOTEC.Device.Lutron
          try
          {
             string leap;
-            while ((leap = prompts.FirstOrDefault(item.StartsWith)) != null)
+            while ((leap = prompts.FirstOrDefault(x => item.Length > x.Length && item.StartsWith(x))) != null)
                item = item.Substring(leap.Length).Trim();
 
             if (item.Length == 0)
