@@ -146,6 +146,18 @@ namespace SOLNOTEC.Tests
             }
         }
 
+        [Fact]
+        public void AFailedImportOnRelinkLeavesTheLinkDown()
+        {
+            using (ShadeController controller = Controller("127.0.31.8"))
+            using (SOLNOTECLutron lutron = Linked(controller, "127.0.31.8"))
+            {
+                // Nothing serves the import on 127.0.31.9.
+                Assert.False(lutron.Link("127.0.31.9", controller.Port, User, Password));
+                Poll.Until(() => controller.Connections == 0, "the old link dropped");
+            }
+        }
+
         [Theory]
         [InlineData(new byte[] { 65, 66 }, new byte[] { 65, 66 })]
         [InlineData(new byte[] { 65, 255, 255, 66 }, new byte[] { 65, 255, 66 })]

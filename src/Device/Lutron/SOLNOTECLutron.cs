@@ -147,6 +147,7 @@ namespace SOLNOTEC.Device.Lutron
 				// marks every known device unavailable and leaves the link down.
 				if (!ProcessLocalXmlImport(validatedHost))
 				{
+					_tcp.UnLink();
 					LoginReset();
 					return false;
 				}
