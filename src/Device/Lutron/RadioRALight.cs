@@ -92,7 +92,7 @@ namespace SOLNOTEC.Device.Lutron {
                 if (isSwitch && Level > 0d) changed = applyLevel(100d);
             }
             // Listeners are notified after sync is released, so they run without the lock held.
-            if (changed) radioRA.adjustFactory(this);
+            if (changed) radioRA.notifyChanged(this);
             return string.Empty;
         }
         internal bool setAvailable(bool available) {
@@ -161,13 +161,13 @@ namespace SOLNOTEC.Device.Lutron {
                 seconds = (int)Math.Round(Math.Max(0L, Math.Min(240000L, ms)) / 1000d, MidpointRounding.AwayFromZero);
                 command = seconds > 0 ? string.Format(ap.lp(293913452), (object)Zone, (object)percent, (object)seconds) : string.Format(ap.lp(293913434), (object)Zone, (object)percent);
             }
-            radioRA.adjustSend(command, this);
+            radioRA.sendCommand(command, this);
             bool changed;
             lock (sync) {
                 // Local state follows the percent just sent, without waiting for feedback.
                 changed = applyLevel((double)percent);
             }
-            if (changed) radioRA.adjustFactory(this);
+            if (changed) radioRA.notifyChanged(this);
         }
         private sealed partial class TypeMatch {
             public string type;

@@ -27,36 +27,36 @@ namespace SOLNOTEC.Device.Lutron
     /// </summary>
     public const int fadeMax = 240;
     /// <summary>
-    /// locker guards muggle, heartBeat and sysState; jockey guards isTesting and the console
-    /// hand-off to the TCP link.
+    /// locker guards lightsById, serialTimer and sysState; consoleLock guards isTesting and the
+    /// console hand-off to the TCP link.
     /// </summary>
-    readonly object locker = new object(), jockey = new object();
+    readonly object locker = new object(), consoleLock = new object();
     readonly SOLNOTECTcp tcp = new SOLNOTECTcp() { autoReconnect = true };
-    readonly PCQueue<string> plaque = new PCQueue<string>("crl001", ThreadPriority.Normal, 100);
-    readonly PCQueue<string> pulsar = new PCQueue<string>("crl002", ThreadPriority.Normal, 200);
+    readonly PCQueue<string> rxQueue = new PCQueue<string>("RadioRA Rx", ThreadPriority.Normal, 100);
+    readonly PCQueue<string> txQueue = new PCQueue<string>("RadioRA Tx", ThreadPriority.Normal, 200);
     /// <summary>
     /// Keyed by RadioRALight.makeId(system, zone), so one zone number can exist once per system.
     /// </summary>
-    readonly Dictionary<string, RadioRALight> muggle = new Dictionary<string, RadioRALight>();
+    readonly Dictionary<string, RadioRALight> lightsById = new Dictionary<string, RadioRALight>();
     /// <summary>
-    /// Set when a '!' prompt arrives; session waits on it so each command is acknowledged before
+    /// Set when a '!' prompt arrives; sendData waits on it so each command is acknowledged before
     /// the next is sent.
     /// </summary>
-    readonly AutoResetEvent dialogLock = new AutoResetEvent(false);
+    readonly AutoResetEvent promptReceived = new AutoResetEvent(false);
     /// <summary>
     /// Set by any inbound frame; Link and LinkSerial wait on it to confirm the repeater is talking.
     /// </summary>
-    readonly ManualResetEvent quitLock = new ManualResetEvent(false);
+    readonly ManualResetEvent dataReceived = new ManualResetEvent(false);
     string hostAddress = string.Empty;
     int hostPort = defaultPort;
-    SOLNOTECTimer heartBeat;
+    SOLNOTECTimer serialTimer;
     bool isTesting = false, isSerialState = false, isBridgedState = false;
-    volatile bool isLinked = false, beatHeart = false, qSetup = false, shutDown = false;
+    volatile bool isLinked = false, isAlive = false, setupQueued = false, shutDown = false;
     /// <summary>
-    /// Tick stamps read and written through Interlocked: PS0 is the last inbound data, PS1 the last
-    /// serial status query sent.
+    /// Tick stamps read and written through Interlocked: lastRxTicks is the last inbound data,
+    /// lastQueryTicks the last serial status query sent.
     /// </summary>
-    long PS0 = 0, PS1 = 0;
+    long lastRxTicks = 0, lastQueryTicks = 0;
     /// <summary>
     /// Indexed by system number 0 to 2 as returned by whichSys; true while that system reports
     /// offline, and isAvailable requires the entry to be false.
@@ -65,7 +65,7 @@ namespace SOLNOTEC.Device.Lutron
     /// <summary>
     /// Unterminated tail carried between receive calls, capped at 256 characters.
     /// </summary>
-    string rx1Buff = string.Empty;
+    string rxBuffer = string.Empty;
 
     /// <summary>
     /// Transmit interface for the serial passthrough link
@@ -77,24 +77,24 @@ namespace SOLNOTEC.Device.Lutron
     /// </summary>
     public SOLNOTECRadioRA()
     {
-      tcp.onException = tapError;
-      tcp.onInvalidAddress = tapError;
+      tcp.onException = tcpException;
+      tcp.onInvalidAddress = invalidAddress;
       tcp.onConnected = tcp_connected;
       tcp.onReconnected = tcp_reconnected;
       tcp.onDisconnected = tcp_disconnected;
-      tcp.onRx = tapRx;
+      tcp.onRx = rxData;
       tcp.traceRx = false;
 
-      // Over TCP the link's own heartbeat sends the status query; the serial path uses the isolink
-      // timer instead.
+      // Over TCP the link's own heartbeat sends the status query; the serial path uses the
+      // checkSerialLink timer instead.
       tcp.heartbeatInterval = 30;
       tcp.heartbeatTimeout = 5;
       tcp.onHeartbeat = liveness;
 
       // Inbound lines and outbound commands drain through separate queues, so parsing does not
       // wait on command pacing.
-      plaque.onDequeued = dispatch;
-      pulsar.onDequeued = session;
+      rxQueue.onDequeued = dispatch;
+      txQueue.onDequeued = sendData;
     }
 
     /// <summary>
@@ -119,7 +119,7 @@ namespace SOLNOTEC.Device.Lutron
     /// <summary>
     /// Gets a value indicating whether the link is connected
     /// </summary>
-    public bool isConnected => isLinked && beatHeart && (isSerial || tcp.isConnected);
+    public bool isConnected => isLinked && isAlive && (isSerial || tcp.isConnected);
 
     /// <summary>
     /// Light Resource Collection
@@ -130,7 +130,7 @@ namespace SOLNOTEC.Device.Lutron
       {
         // Returns a sorted copy, so callers can iterate without holding locker.
         lock (locker)
-          return muggle.Values.OrderBy(x => x.SystemNumber).ThenBy(x => x.Number).ToList();
+          return lightsById.Values.OrderBy(x => x.SystemNumber).ThenBy(x => x.Number).ToList();
       }
     }
     
@@ -147,12 +147,12 @@ namespace SOLNOTEC.Device.Lutron
       isLinked = false;
 
       tcp.UnLink();
-      closeSession();
+      stopSerialTimer();
       tcp.Dispose();
-      plaque.Dispose();
-      pulsar.Dispose();
-      dialogLock.Dispose();
-      quitLock.Dispose();
+      rxQueue.Dispose();
+      txQueue.Dispose();
+      promptReceived.Dispose();
+      dataReceived.Dispose();
 
       base.Dispose();
     }
@@ -161,7 +161,7 @@ namespace SOLNOTEC.Device.Lutron
     {
       onConsole?.Invoke($"{nameof(SOLNOTECRadioRA)}.{nameof(setTesting)}:{testing}");
 
-      lock (jockey)
+      lock (consoleLock)
       {
         isTesting = testing;
 
@@ -175,7 +175,7 @@ namespace SOLNOTEC.Device.Lutron
     /// <param name="console"></param>
     public void setConsole(Action<string> console)
     {
-      lock (jockey)
+      lock (consoleLock)
       {
         onConsole = console;
 
@@ -184,8 +184,8 @@ namespace SOLNOTEC.Device.Lutron
 
       // Existing lights get the new console here; lights created later copy onConsole when they
       // are built.
-      foreach (RadioRALight L in Lights)
-        L.onConsole = console;
+      foreach (RadioRALight light in Lights)
+        light.onConsole = console;
     }
 
     void propagateConsole()
@@ -193,7 +193,7 @@ namespace SOLNOTEC.Device.Lutron
       onConsole?.Invoke($"{nameof(SOLNOTECRadioRA)}.{nameof(propagateConsole)}:{isTesting}");
 
       // TCP tracing only reaches the console while testing.
-      lock (jockey)
+      lock (consoleLock)
         tcp.onConsole = isTesting ? onConsole : null;
     }
 
@@ -207,7 +207,7 @@ namespace SOLNOTEC.Device.Lutron
     {
       onConsole?.Invoke($"{nameof(SOLNOTECRadioRA)}.{nameof(Link)}:{host} {port}");
 
-      lock (jockey)
+      lock (consoleLock)
       {
         isTesting = testing;
 
@@ -216,11 +216,11 @@ namespace SOLNOTEC.Device.Lutron
 
       try
       {
-        string T = (host ?? string.Empty).Trim();
+        string target = (host ?? string.Empty).Trim();
         // Out-of-range ports fall back to the default, e.g. 0 or 70000 becomes 23.
-        int P = port <= 0 || port > 65535 ? defaultPort : port;
+        int targetPort = port <= 0 || port > 65535 ? defaultPort : port;
 
-        if (T.Length == 0)
+        if (target.Length == 0)
         {
           onInvalidIP?.Invoke();
 
@@ -229,38 +229,38 @@ namespace SOLNOTEC.Device.Lutron
 
         // Same host and port already linked over TCP: no reconnect, just ask for status and wait
         // for any reply.
-        if (!isSerial && isLinked && T == hostAddress && P == hostPort && tcp.isLinked)
+        if (!isSerial && isLinked && target == hostAddress && targetPort == hostPort && tcp.isLinked)
         {
           // Reset before sending so only a reply that arrives after this point releases the wait.
-          quitLock.Reset();
+          dataReceived.Reset();
 
           sendTx("STATUS,LED");
 
-          return waitForMemoryDumpOK();
+          return waitForReply();
         }
 
         // Stop the serial timer, drop TCP, then mark lights unavailable before leaving serial
         // mode.
-        closeSession();
+        stopSerialTimer();
         tcp.UnLink();
         disconnect();
         setSerial(false);
 
-        hostAddress = T;
-        hostPort = P;
-        Address = T;
-        // Must be true before tcp.Link, since receive and session discard everything while it is
+        hostAddress = target;
+        hostPort = targetPort;
+        Address = target;
+        // Must be true before tcp.Link, since receive and sendData discard everything while it is
         // false.
         isLinked = true;
 
-        quitLock.Reset();
+        dataReceived.Reset();
 
-        bool b = tcp.Link(hostAddress, hostPort, true);
+        bool linked = tcp.Link(hostAddress, hostPort, true);
 
-        onConsole?.Invoke($"{nameof(SOLNOTECRadioRA)}.{nameof(Link)}: {b}");
+        onConsole?.Invoke($"{nameof(SOLNOTECRadioRA)}.{nameof(Link)}: {linked}");
 
         // Success needs both the link and some inbound data within 5 seconds.
-        return b && waitForMemoryDumpOK();
+        return linked && waitForReply();
       }
       catch (Exception e)
       {
@@ -278,7 +278,7 @@ namespace SOLNOTEC.Device.Lutron
     {
       onConsole?.Invoke($"{nameof(SOLNOTECRadioRA)}.{nameof(LinkSerial)}");
 
-      lock (jockey)
+      lock (consoleLock)
       {
         isTesting = testing;
 
@@ -288,7 +288,7 @@ namespace SOLNOTEC.Device.Lutron
       try
       {
         tcp.UnLink();
-        closeSession();
+        stopSerialTimer();
         disconnect();
 
         setSerial(true);
@@ -296,20 +296,20 @@ namespace SOLNOTEC.Device.Lutron
         isLinked = true;
         hostAddress = string.Empty;
         Address = string.Empty;
-        rx1Buff = string.Empty;
+        rxBuffer = string.Empty;
 
-        quitLock.Reset();
+        dataReceived.Reset();
 
         // Serial mode gets no connect event, so this timer polls liveness and the setup commands
         // are queued right away.
         lock (locker)
-          heartBeat = new SOLNOTECTimer(isolink, 5, true, false);
+          serialTimer = new SOLNOTECTimer(checkSerialLink, 5, true, false);
 
-        setBridged();
+        sendSetup();
 
-        bool b = waitForMemoryDumpOK();
+        bool replied = waitForReply();
 
-        return b;
+        return replied;
       }
       catch (Exception e)
       {
@@ -326,26 +326,26 @@ namespace SOLNOTEC.Device.Lutron
     {
       onConsole?.Invoke($"{nameof(SOLNOTECRadioRA)}.{nameof(UnLink)}");
 
-      // Cleared first so session and receive stop acting before the link is torn down.
+      // Cleared first so sendData and receive stop acting before the link is torn down.
       isLinked = false;
 
       tcp.UnLink();
-      closeSession();
+      stopSerialTimer();
       disconnect();
     }
 
-    bool waitForMemoryDumpOK()
+    bool waitForReply()
     {
-      onConsole?.Invoke($"{nameof(SOLNOTECRadioRA)}.{nameof(waitForMemoryDumpOK)}");
+      onConsole?.Invoke($"{nameof(SOLNOTECRadioRA)}.{nameof(waitForReply)}");
 
       try
       {
-        // False on timeout, or if Dispose has already disposed quitLock.
-        bool b = quitLock.WaitOne(5000);
+        // False on timeout, or if Dispose has already disposed dataReceived.
+        bool replied = dataReceived.WaitOne(5000);
 
-        onConsole?.Invoke($"{nameof(SOLNOTECRadioRA)}.{nameof(waitForMemoryDumpOK)}:{b}");
+        onConsole?.Invoke($"{nameof(SOLNOTECRadioRA)}.{nameof(waitForReply)}:{replied}");
 
-        return b;
+        return replied;
       }
       catch (ObjectDisposedException)
       {
@@ -354,15 +354,15 @@ namespace SOLNOTEC.Device.Lutron
       return false;
     }
 
-    void setBridged()
+    void sendSetup()
     {
-      onConsole?.Invoke($"{nameof(SOLNOTECRadioRA)}.{nameof(setBridged)}");
+      onConsole?.Invoke($"{nameof(SOLNOTECRadioRA)}.{nameof(sendSetup)}");
 
       // Pending commands are dropped so the setup sequence goes out first and in this order.
-      pulsar.Clear();
+      txQueue.Clear();
 
-      // Marks setup as queued so peek does not queue it a second time.
-      qSetup = true;
+      // Marks setup as queued so markAlive does not queue it a second time.
+      setupQueued = true;
 
       sendTx("STATUS,DETAIL,2");
       sendTx("PROMPT,1");
@@ -383,58 +383,58 @@ namespace SOLNOTEC.Device.Lutron
         sendTx("STATUS,LED");
     }
 
-    void isolink()
+    void checkSerialLink()
     {
-      onConsole?.Invoke($"{nameof(SOLNOTECRadioRA)}.{nameof(isolink)}");
+      onConsole?.Invoke($"{nameof(SOLNOTECRadioRA)}.{nameof(checkSerialLink)}");
 
       if (!isLinked || !isSerial || shutDown)
         return;
 
-      long T = DateTime.UtcNow.Ticks;
-      long t0 = Interlocked.Read(ref PS0), t1 = Interlocked.Read(ref PS1);
+      long now = DateTime.UtcNow.Ticks;
+      long lastRx = Interlocked.Read(ref lastRxTicks), lastQuery = Interlocked.Read(ref lastQueryTicks);
 
       // Any data within the last 30 seconds proves the link alive; no query is needed.
-      if (T - t0 < TimeSpan.FromSeconds(30).Ticks)
+      if (now - lastRx < TimeSpan.FromSeconds(30).Ticks)
         return;
 
       // A query went out after the last data: more than 5 seconds with no reply drops the link,
       // and no new query goes out until 30 seconds after the previous one. Example: data at 0 s,
       // query at 30 s, silence: disconnect at 35 s, next query at 60 s.
-      if (t1 > t0)
+      if (lastQuery > lastRx)
       {
-        if (beatHeart && T - t1 >= TimeSpan.FromSeconds(5).Ticks)
+        if (isAlive && now - lastQuery >= TimeSpan.FromSeconds(5).Ticks)
           disconnect();
 
-        if (T - t1 < TimeSpan.FromSeconds(30).Ticks)
+        if (now - lastQuery < TimeSpan.FromSeconds(30).Ticks)
           return;
       }
 
       // Stamped before sending so an overlapping timer tick sees the query as already sent.
-      Interlocked.Exchange(ref PS1, T);
+      Interlocked.Exchange(ref lastQueryTicks, now);
 
       sendQuery();
     }
 
     void sendQuery()
     {
-      onConsole?.Invoke($"{nameof(SOLNOTECRadioRA)}.{nameof(sendQuery)}:{beatHeart}");
+      onConsole?.Invoke($"{nameof(SOLNOTECRadioRA)}.{nameof(sendQuery)}:{isAlive}");
 
-      // While the link is down, clearing qSetup makes the next received frame re-send the setup
-      // commands.
-      if (!beatHeart)
-        qSetup = false;
+      // While the link is down, clearing setupQueued makes the next received frame re-send the
+      // setup commands.
+      if (!isAlive)
+        setupQueued = false;
 
       sendTx("STATUS,LED");
     }
 
-    void closeSession()
+    void stopSerialTimer()
     {
-      onConsole?.Invoke($"{nameof(SOLNOTECRadioRA)}.{nameof(closeSession)}");
+      onConsole?.Invoke($"{nameof(SOLNOTECRadioRA)}.{nameof(stopSerialTimer)}");
 
       lock (locker)
       {
-        heartBeat?.Dispose();
-        heartBeat = null;
+        serialTimer?.Dispose();
+        serialTimer = null;
       }
     }
 
@@ -442,17 +442,17 @@ namespace SOLNOTEC.Device.Lutron
     {
       onConsole?.Invoke($"{nameof(SOLNOTECRadioRA)}.{nameof(disconnect)}");
 
-      // With beatHeart false, isAvailable is false for every light, so all listed lights go
+      // With isAlive false, isAvailable is false for every light, so all listed lights go
       // offline.
-      beatHeart = false;
-      qSetup = false;
+      isAlive = false;
+      setupQueued = false;
 
-      notifyCommsFault();
+      updateAvailability();
     }
 
-    void notifyCommsFault()
+    void updateAvailability()
     {
-      onConsole?.Invoke($"{nameof(SOLNOTECRadioRA)}.{nameof(notifyCommsFault)}:{beatHeart}");
+      onConsole?.Invoke($"{nameof(SOLNOTECRadioRA)}.{nameof(updateAvailability)}:{isAlive}");
 
       // Changes are collected under the lock and events raised after it is released, so handlers
       // can call back into this object.
@@ -460,7 +460,7 @@ namespace SOLNOTEC.Device.Lutron
 
       lock (locker)
       {
-        foreach (RadioRALight light in muggle.Values)
+        foreach (RadioRALight light in lightsById.Values)
           if (light.setAvailable(isAvailable(light)))
             updates.Add(light);
       }
@@ -469,7 +469,7 @@ namespace SOLNOTEC.Device.Lutron
         onUpdate?.Invoke(updlight);
     }
 
-    bool isAvailable(RadioRALight light) => isLinked && beatHeart && light.isListed && !sysState[light.SystemNumber];
+    bool isAvailable(RadioRALight light) => isLinked && isAlive && light.isListed && !sysState[light.SystemNumber];
 
     /// <summary>
     /// Queue a command for the integration service
@@ -480,13 +480,13 @@ namespace SOLNOTEC.Device.Lutron
       onConsole?.Invoke($"{nameof(SOLNOTECRadioRA)}.{nameof(sendTx)}:{command}");
 
       // A full queue drops the command; it is only logged.
-      if (!pulsar.TryEnqueue(command))
+      if (!txQueue.TryEnqueue(command))
         onConsole?.Invoke($"{nameof(SOLNOTECRadioRA)}.{nameof(sendTx)}:not queued:{command}");
     }
 
-    void session(string T)
+    void sendData(string command)
     {
-      onConsole?.Invoke($"{nameof(SOLNOTECRadioRA)}.{nameof(session)}:{T}");
+      onConsole?.Invoke($"{nameof(SOLNOTECRadioRA)}.{nameof(sendData)}:{command}");
 
       try
       {
@@ -496,7 +496,7 @@ namespace SOLNOTEC.Device.Lutron
 
         // Reset before sending so a prompt from an earlier command does not count as this one's
         // acknowledgement.
-        dialogLock.Reset();
+        promptReceived.Reset();
 
         if (isSerial)
         {
@@ -505,21 +505,21 @@ namespace SOLNOTEC.Device.Lutron
           if (send == null)
             return;
 
-          send($"{T}\r\n");
+          send($"{command}\r\n");
         }
         else
         {
           if (!tcp.isConnected)
             return;
 
-          tcp.TxAppend(T, "\r\n");
+          tcp.TxAppend(command, "\r\n");
         }
 
         // Waits at most 1 s for the prompt and sends the next command either way, plus a 100 ms
         // gap, so each command takes at most about 1.1 s.
-        bool acked = dialogLock.WaitOne(1000);
+        bool acked = promptReceived.WaitOne(1000);
 
-        onConsole?.Invoke($"{nameof(SOLNOTECRadioRA)}.{nameof(session)}:{T} acked={acked}");
+        onConsole?.Invoke($"{nameof(SOLNOTECRadioRA)}.{nameof(sendData)}:{command} acked={acked}");
 
         Thread.Sleep(100);
       }
@@ -531,7 +531,7 @@ namespace SOLNOTEC.Device.Lutron
       }
       catch (Exception e)
       {
-        onException?.Invoke($"{nameof(SOLNOTECRadioRA)}.{nameof(session)}", e);
+        onException?.Invoke($"{nameof(SOLNOTECRadioRA)}.{nameof(sendData)}", e);
       }
     }
 
@@ -542,89 +542,89 @@ namespace SOLNOTEC.Device.Lutron
     {
       onConsole?.Invoke($"{nameof(SOLNOTECRadioRA)}.{nameof(Received)}:{data?.Length}");
 
-      // Only used in serial mode; TCP data arrives through tapRx.
+      // Only used in serial mode; TCP data arrives through rxData.
       if (!isSerial || String.IsNullOrEmpty(data))
         return;
 
       receive(data);
     }
 
-    void receive(string data0)
+    void receive(string data)
     {
-      onConsole?.Invoke($"{nameof(SOLNOTECRadioRA)}.{nameof(receive)}:{data0.Length}");
+      onConsole?.Invoke($"{nameof(SOLNOTECRadioRA)}.{nameof(receive)}:{data.Length}");
 
       if (shutDown || !isLinked)
         return;
 
-      // Any received data counts as activity for isolink.
-      Interlocked.Exchange(ref PS0, DateTime.UtcNow.Ticks);
+      // Any received data counts as activity for checkSerialLink.
+      Interlocked.Exchange(ref lastRxTicks, DateTime.UtcNow.Ticks);
 
-      int fx, fz = 0;
+      int i, start = 0;
 
-      string heap = rx1Buff + data0;
+      string text = rxBuffer + data;
 
-      rx1Buff = string.Empty;
+      rxBuffer = string.Empty;
 
-      for (fx = 0; fx < heap.Length; fx++)
+      for (i = 0; i < text.Length; i++)
       {
-        char x = heap[fx];
+        char c = text[i];
 
         // CR, LF and '!' all end a frame, and '!' also acknowledges the waiting command. Example:
-        // "ZMP,010\r\n!" relays "ZMP,010" plus two empty frames that relay drops, then releases
-        // session.
-        if (x == '\r' || x == '\n' || x == '!')
+        // "ZMP,010\r\n!" queues "ZMP,010" plus two empty frames that enqueueFrame drops, then
+        // releases sendData.
+        if (c == '\r' || c == '\n' || c == '!')
         {
-          relay(heap.Substring(fz, fx - fz));
+          enqueueFrame(text.Substring(start, i - start));
 
-          if (x == '!')
+          if (c == '!')
           {
-            peek();
+            markAlive();
 
             try
             {
-              dialogLock.Set();
+              promptReceived.Set();
             }
             catch (ObjectDisposedException)
             {
             }
           }
 
-          fz = fx + 1;
+          start = i + 1;
         }
       }
 
       // The remaining text is kept for the next call; anything over 256 characters is discarded.
-      var T = heap.Substring(fz);
+      var tail = text.Substring(start);
 
       // Bounded cache of the inbound unterminated frame
-      if (T.Length <= 256)
-        rx1Buff = T;
+      if (tail.Length <= 256)
+        rxBuffer = tail;
       else
-        onConsole?.Invoke($"{nameof(SOLNOTECRadioRA)}.{nameof(receive)} dropped oversize unterminated frame:{T.Length}");
+        onConsole?.Invoke($"{nameof(SOLNOTECRadioRA)}.{nameof(receive)} dropped oversize unterminated frame:{tail.Length}");
     }
 
-    void relay(string rx0)
+    void enqueueFrame(string frame)
     {
-      onConsole?.Invoke($"{nameof(SOLNOTECRadioRA)}.{nameof(relay)}:{rx0}");
+      onConsole?.Invoke($"{nameof(SOLNOTECRadioRA)}.{nameof(enqueueFrame)}:{frame}");
 
-      string T = rx0.Trim();
+      string trimmed = frame.Trim();
 
-      if (T.Length == 0)
+      if (trimmed.Length == 0)
         return;
 
       // Any non-empty line marks the link alive before it is parsed.
-      peek();
+      markAlive();
 
-      plaque.Enqueue(T);
+      rxQueue.Enqueue(trimmed);
     }
 
-    void peek()
+    void markAlive()
     {
-      onConsole?.Invoke($"{nameof(SOLNOTECRadioRA)}.{nameof(peek)}:{beatHeart}");
+      onConsole?.Invoke($"{nameof(SOLNOTECRadioRA)}.{nameof(markAlive)}:{isAlive}");
 
       try
       {
-        quitLock.Set();
+        dataReceived.Set();
       }
       catch (ObjectDisposedException)
       {
@@ -633,20 +633,20 @@ namespace SOLNOTEC.Device.Lutron
 
       // Only the first traffic after a loss re-evaluates light availability and re-runs setup if
       // it is not already queued.
-      if (beatHeart)
+      if (isAlive)
         return;
 
-      beatHeart = true;
+      isAlive = true;
 
-      notifyCommsFault();
+      updateAvailability();
 
-      if (!qSetup)
-        setBridged();
+      if (!setupQueued)
+        sendSetup();
     }
 
-    void dispatch(string rx0)
+    void dispatch(string line)
     {
-      onConsole?.Invoke($"{nameof(SOLNOTECRadioRA)}.{nameof(dispatch)}:{rx0}");
+      onConsole?.Invoke($"{nameof(SOLNOTECRadioRA)}.{nameof(dispatch)}:{line}");
 
       if (shutDown)
         return;
@@ -655,20 +655,20 @@ namespace SOLNOTEC.Device.Lutron
       {
         // Fields are trimmed, the prefix is matched case-insensitively, and unknown prefixes are
         // ignored.
-        string[] rx1 = rx0.Split(',').Select(x => x.Trim()).ToArray();
+        string[] fields = line.Split(',').Select(x => x.Trim()).ToArray();
 
-        switch (rx1[0].ToUpperInvariant())
+        switch (fields[0].ToUpperInvariant())
         {
           case "ZMP":
-            handleButtonOutputReport(rx1);
+            handleZoneMap(fields);
             break;
 
           case "LZC":
-            handleLogicalOutputPoll(rx1);
+            handleZoneChange(fields);
             break;
 
           case "SYS":
-            handleSystemResponse(rx1);
+            handleSystemResponse(fields);
             break;
         }
       }
@@ -681,21 +681,21 @@ namespace SOLNOTEC.Device.Lutron
       }
     }
 
-    void handleButtonOutputReport(string[] rx1)
+    void handleZoneMap(string[] fields)
     {
-      onConsole?.Invoke($"{nameof(SOLNOTECRadioRA)}.{nameof(handleButtonOutputReport)}:{string.Join(",", rx1)}");
+      onConsole?.Invoke($"{nameof(SOLNOTECRadioRA)}.{nameof(handleZoneMap)}:{string.Join(",", fields)}");
 
-      if (rx1.Length < 2)
+      if (fields.Length < 2)
         return;
 
       // Field 2 holds one character per zone, spaces removed: '1' on, '0' off, anything else means
       // the zone is absent. Only the first 32 are read. Example "01 1X" gives zone 1 off, zones 2
       // and 3 on, zone 4 unlisted.
-      string A = rx1[1].Replace(" ", string.Empty).ToUpperInvariant();
-      int S = rx1.Length > 2 ? whichSys(rx1[2]) : 0;
+      string map = fields[1].Replace(" ", string.Empty).ToUpperInvariant();
+      int system = fields.Length > 2 ? whichSys(fields[2]) : 0;
 
       // A report naming system S1 or S2 marks the link as bridged.
-      if (S > 0)
+      if (system > 0)
         setBridged(true);
 
       var adds = new List<RadioRALight>();
@@ -703,12 +703,12 @@ namespace SOLNOTEC.Device.Lutron
 
       lock (locker)
       {
-        for (int i = 1; i <= Math.Min(zonesMax, A.Length); i++)
+        for (int i = 1; i <= Math.Min(zonesMax, map.Length); i++)
         {
-          char state = A[i - 1];
-          string addr = RadioRALight.makeId(S, i);
+          char state = map[i - 1];
+          string addr = RadioRALight.makeId(system, i);
 
-          muggle.TryGetValue(addr, out RadioRALight light);
+          lightsById.TryGetValue(addr, out RadioRALight light);
 
           if (state != '0' && state != '1')
           {
@@ -726,13 +726,13 @@ namespace SOLNOTEC.Device.Lutron
 
           if (light == null)
           {
-            light = new RadioRALight(this, S, i)
+            light = new RadioRALight(this, system, i)
             {
               onConsole = onConsole,
               onException = onException
             };
 
-            muggle[addr] = light;
+            lightsById[addr] = light;
 
             adds.Add(light);
           }
@@ -768,21 +768,21 @@ namespace SOLNOTEC.Device.Lutron
         onUpdate?.Invoke(updlight);
     }
 
-    void handleLogicalOutputPoll(string[] rx1)
+    void handleZoneChange(string[] fields)
     {
-      onConsole?.Invoke($"{nameof(SOLNOTECRadioRA)}.{nameof(handleLogicalOutputPoll)}:{string.Join(",", rx1)}");
+      onConsole?.Invoke($"{nameof(SOLNOTECRadioRA)}.{nameof(handleZoneChange)}:{string.Join(",", fields)}");
 
       // NumberStyles.None accepts digits only: no sign and no whitespace.
-      if (rx1.Length < 3 || !int.TryParse(rx1[1], NumberStyles.None, CultureInfo.InvariantCulture, out int integrationID))
+      if (fields.Length < 3 || !int.TryParse(fields[1], NumberStyles.None, CultureInfo.InvariantCulture, out int integrationID))
         return;
 
-      int S = rx1.Length > 3 ? whichSys(rx1[3]) : 0;
-      string code = rx1[2].ToUpperInvariant();
+      int system = fields.Length > 3 ? whichSys(fields[3]) : 0;
+      string code = fields[2].ToUpperInvariant();
 
       RadioRALight light;
 
       lock (locker)
-        if (!muggle.TryGetValue(RadioRALight.makeId(isBridged && S == 0 ? 1 : S, integrationID), out light))
+        if (!lightsById.TryGetValue(RadioRALight.makeId(isBridged && system == 0 ? 1 : system, integrationID), out light))
           return;
 
       // CHG counts as on; other codes are ignored.
@@ -791,27 +791,27 @@ namespace SOLNOTEC.Device.Lutron
           onUpdate?.Invoke(light);
     }
 
-    void handleSystemResponse(string[] rx1)
+    void handleSystemResponse(string[] fields)
     {
-      onConsole?.Invoke($"{nameof(SOLNOTECRadioRA)}.{nameof(handleSystemResponse)}:{string.Join(",", rx1)}");
+      onConsole?.Invoke($"{nameof(SOLNOTECRadioRA)}.{nameof(handleSystemResponse)}:{string.Join(",", fields)}");
 
-      if (rx1.Length < 3 || !rx1[1].Equals("ONLINE", StringComparison.OrdinalIgnoreCase))
+      if (fields.Length < 3 || !fields[1].Equals("ONLINE", StringComparison.OrdinalIgnoreCase))
         return;
 
-      bool online = rx1[2].Equals("TRUE", StringComparison.OrdinalIgnoreCase);
+      bool online = fields[2].Equals("TRUE", StringComparison.OrdinalIgnoreCase);
       // When bridged the system index is at least 1.
-      int S = Math.Max(rx1.Length > 3 ? whichSys(rx1[3]) : 0, isBridged ? 1 : 0);
+      int system = Math.Max(fields.Length > 3 ? whichSys(fields[3]) : 0, isBridged ? 1 : 0);
 
       lock (locker)
       {
         // Only a change re-evaluates lights; an offline report also asks for fresh status.
-        if (online != sysState[S])
+        if (online != sysState[system])
           return;
 
-        sysState[S] = !online;
+        sysState[system] = !online;
       }
 
-      notifyCommsFault();
+      updateAvailability();
 
       if (!online)
         sendTx("STATUS,LED");
@@ -833,27 +833,27 @@ namespace SOLNOTEC.Device.Lutron
       }
     }
 
-    internal void adjustSend(string T, RadioRALight light)
+    internal void sendCommand(string command, RadioRALight light)
     {
-      onConsole?.Invoke($"{nameof(SOLNOTECRadioRA)}.{nameof(adjustSend)}:{T} {light.ID}");
+      onConsole?.Invoke($"{nameof(SOLNOTECRadioRA)}.{nameof(sendCommand)}:{command} {light.ID}");
 
-      // The system number is appended only for systems 1 and 2, e.g. T on system 2 goes out as
-      // "T,2".
-      sendTx(light.SystemNumber > 0 ? $"{T},{light.SystemNumber}" : T);
+      // The system number is appended only for systems 1 and 2, e.g. command T on system 2 goes
+      // out as "T,2".
+      sendTx(light.SystemNumber > 0 ? $"{command},{light.SystemNumber}" : command);
     }
 
-    internal void adjustFactory(RadioRALight light)
+    internal void notifyChanged(RadioRALight light)
     {
-      onConsole?.Invoke($"{nameof(SOLNOTECRadioRA)}.{nameof(adjustFactory)}:{light.ID}");
+      onConsole?.Invoke($"{nameof(SOLNOTECRadioRA)}.{nameof(notifyChanged)}:{light.ID}");
 
       onUpdate?.Invoke(light);
     }
 
-    void tapError(string x0, Exception e) => onException?.Invoke(x0, e);
+    void tcpException(string message, Exception e) => onException?.Invoke(message, e);
 
-    void tapError(Exception e)
+    void invalidAddress(Exception e)
     {
-      onConsole?.Invoke($"{nameof(SOLNOTECRadioRA)}.{nameof(tapError)}:{e.Message}");
+      onConsole?.Invoke($"{nameof(SOLNOTECRadioRA)}.{nameof(invalidAddress)}:{e.Message}");
 
       onInvalidIP?.Invoke();
     }
@@ -864,8 +864,8 @@ namespace SOLNOTEC.Device.Lutron
 
       // A partial frame from the previous connection is discarded, and setup is queued on every
       // connect.
-      rx1Buff = string.Empty;
-      setBridged();
+      rxBuffer = string.Empty;
+      sendSetup();
     }
 
     void tcp_reconnected()
@@ -880,13 +880,13 @@ namespace SOLNOTEC.Device.Lutron
       disconnect();
     }
 
-    void tapRx(byte[] x0)
+    void rxData(byte[] data)
     {
-      byte[] x1 = SOLNOTECLutron.StripTelnetCommands(tcp, x0, onConsole);
+      byte[] clean = SOLNOTECLutron.StripTelnetCommands(tcp, data, onConsole);
 
       // When filtering leaves nothing, no parsing happens; the bytes are decoded as ASCII.
-      if (x1.Length != 0)
-        receive(Encoding.ASCII.GetString(x1));
+      if (clean.Length != 0)
+        receive(Encoding.ASCII.GetString(clean));
     }
 
     void liveness() => sendQuery();
