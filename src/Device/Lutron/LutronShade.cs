@@ -101,15 +101,15 @@ namespace SOLNOTEC.Device.Lutron
     public override string ToString() => 
       $"CPAPI {(isGroup ? "Group" : string.Empty)} {IntegrationID} {Name} ({OutputType}) {state} {position} {(isBlind ? $"T:{tilt}" : string.Empty)} {(isAvailable ? "online" : "offline")}";
 
-    internal void set(string name, string area, string val)
+    internal void set(string name, string area, string outputType)
     {
-      onConsole?.Invoke($"Shade {IntegrationID}: '{name}' '{area}' '{val}'");
+      onConsole?.Invoke($"Shade {IntegrationID}: '{name}' '{area}' '{outputType}'");
 
-      setOutputType(val ?? string.Empty);
+      setOutputType(outputType ?? string.Empty);
       setArea(area ?? string.Empty);
 
-      // Exact, case-sensitive match; motor outputs have no position and are driven only by state
-      // events.
+      // Exact, case-sensitive match; motor outputs have no position and are driven only by raise,
+      // lower and stop actions.
       setMotor(OutputType == "MOTOR");
       setBlind(OutputType == "SHADE" || OutputType == "BLIND");
 
@@ -162,7 +162,7 @@ namespace SOLNOTEC.Device.Lutron
 
       // Input 0 to 100 is scaled to 0 to 1 and clamped; the first report always counts as a
       // change.
-      var position = updatePosition(val / 100);
+      var position = clamp(val / 100);
       var b = !isInitialized || Math.Abs(position - this.position) >= 0.005;
 
       this.position     = position;
@@ -181,7 +181,7 @@ namespace SOLNOTEC.Device.Lutron
 
       // Tilt 0 to 100 folds around 50 as fully open, with 0 and 100 both closed; e.g. 75 gives
       // 25/50 = 0.5.
-      var tilt = updatePosition((val <= 50 ? val : 100 - val) / 50);
+      var tilt = clamp((val <= 50 ? val : 100 - val) / 50);
       var b = Math.Abs(tilt - this.tilt) >= 0.005;
 
       this.tilt = tilt;
@@ -205,7 +205,7 @@ namespace SOLNOTEC.Device.Lutron
       return b;
     }
 
-    internal static double updatePosition(double u)
+    internal static double clamp(double u)
     {
       return u < 0 ? 0 : u > 1 ? 1 : u;
     }
@@ -218,11 +218,11 @@ namespace SOLNOTEC.Device.Lutron
     {
       onConsole?.Invoke($"{nameof(LutronShade)}.{nameof(setOpen)}:{Name} {isMotor}");
 
-      // Motor outputs have no position, so a state event is sent instead.
+      // Motor outputs have no position, so a raise or lower action is sent instead.
       if (isMotor)
-        device.causeStateEvent(this, 2);
+        device.sendAction(this, SOLNOTECLutron.cRaise);
       else
-        device.setPosition(this, 100);
+        device.sendLevel(this, 100);
     }
 
     /// <summary>
@@ -233,9 +233,9 @@ namespace SOLNOTEC.Device.Lutron
       onConsole?.Invoke($"{nameof(LutronShade)}.{nameof(setClose)}:{Name} {isMotor}");
 
       if (isMotor)
-        device.causeStateEvent(this, 3);
+        device.sendAction(this, SOLNOTECLutron.cLower);
       else
-        device.setPosition(this, 0);
+        device.sendLevel(this, 0);
     }
 
     /// <summary>
@@ -245,11 +245,11 @@ namespace SOLNOTEC.Device.Lutron
     {
       onConsole?.Invoke($"{nameof(LutronShade)}.{nameof(setStop)}:{Name} {isBlind}");
 
-      // The state event always goes out; blinds then also get a position request with no value.
-      device.causeStateEvent(this, 4);
+      // The stop action always goes out; blinds then also get a tilt stop.
+      device.sendAction(this, SOLNOTECLutron.cStop);
 
       if (isBlind)
-        device.setPosition(this);
+        device.sendTiltStop(this);
     }
 
     /// <summary>
@@ -261,7 +261,7 @@ namespace SOLNOTEC.Device.Lutron
       onConsole?.Invoke($"{nameof(LutronShade)}.{nameof(setPosition)}:{Name} {value} {isMotor}");
 
       if (!isMotor)
-        device.setPosition(this, (int) Math.Round(updatePosition(value) * 100));
+        device.sendLevel(this, (int) Math.Round(clamp(value) * 100));
     }
 
     /// <summary>
@@ -273,7 +273,7 @@ namespace SOLNOTEC.Device.Lutron
 
       // 50 is the fully open tilt midpoint under setTilt's folding.
       if (isBlind)
-        device.setTilt(this, 50);
+        device.sendTilt(this, 50);
     }
 
     /// <summary>
@@ -284,7 +284,7 @@ namespace SOLNOTEC.Device.Lutron
       onConsole?.Invoke($"{nameof(LutronShade)}.{nameof(setTiltClose)}:{Name} {isBlind}");
 
       if (isBlind)
-        device.setTilt(this, 0);
+        device.sendTilt(this, 0);
     }
 
     /// <summary>
@@ -296,7 +296,7 @@ namespace SOLNOTEC.Device.Lutron
       onConsole?.Invoke($"{nameof(LutronShade)}.{nameof(setTiltPosition)}:{Name} {value} {isBlind}");
 
       if (isBlind)
-        device.setTilt(this, (int) Math.Round(updatePosition(value) * 50));
+        device.sendTilt(this, (int) Math.Round(clamp(value) * 50));
     }
     #endregion IBaseCover
   }

@@ -156,7 +156,7 @@ namespace SOLNOTEC.Device.Lutron
 				_user = username ?? string.Empty;
 				_pass = password ?? string.Empty;
 				LoginReset();
-				// Only devices reporting onlyAvailable are announced to the host.
+				// Only listed devices are announced to the host.
 				foreach (LutronShade device in AllDevices.Where(d => d.isListed))
 				{
 					onAdd?.Invoke(device);
@@ -186,7 +186,7 @@ namespace SOLNOTEC.Device.Lutron
 			try
 			{
 				http.onConsole = _testing ? onConsole : null;
-				http.onException = ReportError2;
+				http.onException = ReportError;
 				http.Link("http://" + host + Constants.ControllerPort, 60, "/");
 				http.AddDefaultHeader(Constants.XmlImportAuthorizationHeader, Constants.XmlImportAuthorizationValue);
 				xml = http.getString(Constants.XmlImportPath, 1);
@@ -202,7 +202,7 @@ namespace SOLNOTEC.Device.Lutron
 					return false;
 				}
 			}
-			finally { ((IDisposable)http).Dispose(); }
+			finally { http.Dispose(); }
 
 			try
 			{
@@ -243,26 +243,26 @@ namespace SOLNOTEC.Device.Lutron
 					if (serial == null || !int.TryParse(area.GetAttribute(Constants.XmlDeviceIdKey), out areaId))
 					{ skippedCount++; continue; }
 
-					var desc = new List<int>();
-					foreach (System.Xml.XmlElement achild in area.GetElementsByTagName(Constants.XmlAreaMember))
+					var memberIds = new List<int>();
+					foreach (System.Xml.XmlElement member in area.GetElementsByTagName(Constants.XmlAreaMember))
 					{
-						int did;
+						int memberId;
 						// Duplicate member IDs within one area are collapsed.
-						if (int.TryParse(achild.GetAttribute(Constants.XmlDeviceIdKey), out did) && !desc.Contains(did)) desc.Add(did);
+						if (int.TryParse(member.GetAttribute(Constants.XmlDeviceIdKey), out memberId) && !memberIds.Contains(memberId)) memberIds.Add(memberId);
 					}
 
 					lock (_lockDevices)
 					{
 						// Only members that were imported as shades count. With no matching
 						// members, both allBlinds and allLifts are false.
-						var members = desc.Where(m => _shades.ContainsKey(m)).Select(m => _shades[m]).ToList();
+						var members = memberIds.Where(m => _shades.ContainsKey(m)).Select(m => _shades[m]).ToList();
 						bool allBlinds = members.Count > 0 && members.All(m => m.isBlind);
 						bool allLifts = members.Count > 0 && members.All(m => !m.isBlind);
 						LutronShade group;
 						if (!_groups.TryGetValue(areaId, out group)) { group = new LutronShade(this, areaId, true); _groups[areaId] = group; }
 						group.onConsole = onConsole;
 						group.onException = onException;
-						group.set(area.GetAttribute(Constants.XmlName), serial, desc, allBlinds, allLifts);
+						group.set(area.GetAttribute(Constants.XmlName), serial, memberIds, allBlinds, allLifts);
 					}
 					seenGroupIdsBatch.Add(areaId);
 				}
@@ -289,7 +289,7 @@ namespace SOLNOTEC.Device.Lutron
 
 		private bool ProcessShadeDevice(System.Xml.XmlElement el, string serial, HashSet<int> seenIds)
 		{
-			onConsole?.Invoke("ProcessShadeDevice :: id: " + el.GetAttribute(Constants.XmlDeviceIdKey) + " || serial: " + serial + " (Prefix3)");
+			onConsole?.Invoke("ProcessShadeDevice :: id: " + el.GetAttribute(Constants.XmlDeviceIdKey) + " || serial: " + serial);
 			int deviceId;
 			if (!int.TryParse(el.GetAttribute(Constants.XmlDeviceIdKey), out deviceId)) return false;
 			// The first occurrence of an ID wins, and later duplicates in the same import are
@@ -478,20 +478,20 @@ namespace SOLNOTEC.Device.Lutron
 			return false;
 		}
 
-		internal void setPosition(LutronShade shade, int position) {
-			onConsole?.Invoke("sendRaise :: name: " + shade.Name + " || position: " + position);
-			sendTx(string.Format("#{0}={1},{2},{3}", GetCommandPrefix(shade), shade.IntegrationID, 1, position));
+		internal void sendLevel(LutronShade shade, int position) {
+			onConsole?.Invoke("sendLevel :: name: " + shade.Name + " || position: " + position);
+			sendTx(string.Format("#{0}={1},{2},{3}", GetCommandPrefix(shade), shade.IntegrationID, cLevel, position));
 			if (shade.isGroup)
 			{RefreshTimer(shade, true);}
 		}
 		
-		internal void causeStateEvent(LutronShade shade, int position) {
-			onConsole?.Invoke("sendLower :: name: " + shade.Name + " || position: " + position);
-			sendTx(string.Format("#{0}={1},{2}", GetCommandPrefix(shade), shade.IntegrationID, position));
+		internal void sendAction(LutronShade shade, int action) {
+			onConsole?.Invoke("sendAction :: name: " + shade.Name + " || action: " + action);
+			sendTx(string.Format("#{0}={1},{2}", GetCommandPrefix(shade), shade.IntegrationID, action));
 			if (shade.isGroup) {RefreshTimer(shade, true);}
 		}
 
-		internal void setTilt(LutronShade shade, int position) {
+		internal void sendTilt(LutronShade shade, int position) {
 			onConsole?.Invoke("sendTilt :: name: " + shade.Name + " || position: " + position);
 			sendTx(string.Format("#{0}={1},{2},{3}", GetCommandPrefix(shade), shade.IntegrationID, shade.isGroup ? cGroupTilt : cTilt, position));
 			// The local tilt is updated straight away, without waiting for the controller to echo
@@ -500,8 +500,8 @@ namespace SOLNOTEC.Device.Lutron
 			{onUpdate?.Invoke(shade);}
 		}
 		
-		internal void setPosition(LutronShade shade) {
-			onConsole?.Invoke("sendStop :: name: " + shade.Name);
+		internal void sendTiltStop(LutronShade shade) {
+			onConsole?.Invoke("sendTiltStop :: name: " + shade.Name);
 			sendTx(string.Format("#{0}={1},{2}", GetCommandPrefix(shade), shade.IntegrationID, shade.isGroup ? cGroupTiltStop : cTiltStop));
 			// A single shade is also asked for its tilt, so the position it stopped at gets
 			// reported.
@@ -523,7 +523,7 @@ namespace SOLNOTEC.Device.Lutron
 		{
 			onConsole?.Invoke("RefreshTimer :: shade: " + shade.Name + " :: immediate: " + immediate);
 			if (immediate)
-			{sendTx("?:" + Constants.separator + shade.IntegrationID + Constants.separator + 1);}
+			{sendTx("?:" + Constants.separator + shade.IntegrationID + Constants.separator + cLevel);}
 			lock (_lockDevices)
 			{
 				_refreshList.Add(shade.IntegrationID);
@@ -554,7 +554,7 @@ namespace SOLNOTEC.Device.Lutron
 			
 			foreach (LutronShade refGroup in matchedGroups.Where(d => d.Members.Count > 0))
 			{
-				sendTx("?:" + Constants.separator + refGroup.IntegrationID + Constants.separator + 1);
+				sendTx("?:" + Constants.separator + refGroup.IntegrationID + Constants.separator + cLevel);
 				lock (_lockDevices)
 				{
 					// Groups whose level the controller has reported directly keep that value.
@@ -595,7 +595,7 @@ namespace SOLNOTEC.Device.Lutron
 			if (_loginState != cProcessing) {return;}
 			foreach (LutronShade device in Shades.Where(d => d.Members.Count == 0))
 			{
-				sendTx("?" + Constants.separator + device.IntegrationID + Constants.separator + 1);
+				sendTx("?" + Constants.separator + device.IntegrationID + Constants.separator + cLevel);
 				// Tilt is queried only for blinds.
 				if (device.isBlind)
 				{sendTx("?" + Constants.separator + device.IntegrationID + Constants.separator + cTilt);}
@@ -690,7 +690,7 @@ namespace SOLNOTEC.Device.Lutron
 
 		private void EnqueueCommand(string command)
 		{
-			onConsole?.Invoke("EnqueueCommand :: " + command + " (Prefix3)");
+			onConsole?.Invoke("EnqueueCommand :: " + command);
 			string trimmed = command.Trim();
 			if (trimmed.Length == 0) {return;}
 			_commandReceiveQueue.Enqueue(trimmed);
@@ -745,7 +745,7 @@ namespace SOLNOTEC.Device.Lutron
 
 		private void ProcessCommand(string entry)
 		{
-			onConsole?.Invoke("ProcessCommand :: " + entry + " (Prefix3)");
+			onConsole?.Invoke("ProcessCommand :: " + entry);
 			try
 			{
 				string remaining = entry;
@@ -801,7 +801,7 @@ namespace SOLNOTEC.Device.Lutron
 					ConsumeGroupResponse(remaining);
 				}
 				else if (remaining.StartsWith("~MONITORING"))
-				{onConsole?.Invoke("ProcessCommand :: Released line :: " + remaining + " (Prefix3)");}
+				{onConsole?.Invoke("ProcessCommand :: Released line :: " + remaining);}
 			}
 			catch (ThreadAbortException)
 			{
@@ -907,9 +907,5 @@ namespace SOLNOTEC.Device.Lutron
 			onInvalidIP?.Invoke();
 		}
 
-		private void ReportError2(string msg, Exception ex)
-		{
-			onException?.Invoke(msg, ex);
-		}
 	}
 }
