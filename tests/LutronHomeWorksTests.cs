@@ -44,7 +44,14 @@ namespace SOLNOTEC.Tests
             Poll.Until(() => hw.isConnected, "login");
             HomeWorksLight light = hw.Lights[0];
             Assert.Equal(string.Empty, light.setAddress("[1:4:12]", type));
-            Poll.Until(() => light.isAvailable, "the light's first report");
+            // onUpdate follows the stored level; isAvailable turns true just before it.
+            Poll.Until(() =>
+            {
+                lock (updated)
+                {
+                    return updated.Contains(light);
+                }
+            }, "the light's first report");
             return light;
         }
 
