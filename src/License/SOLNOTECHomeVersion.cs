@@ -29,7 +29,7 @@ namespace SOLNOTEC.License {
         /// and false for 1.4.
         /// </summary>
         public static bool atLeast(int major, int minor, bool unknown = false) {
-            onConsole?.Invoke(string.Format(ap.lp(293913756), (object)major, (object)minor));
+            onConsole?.Invoke(string.Format(ap.lp(293913756), major, minor));
             lock (sync) {
                 load();
                 if (versionText == string.Empty) return unknown;
@@ -44,12 +44,12 @@ namespace SOLNOTEC.License {
             if (attempts >= 3 && Environment.TickCount - lastAttempt < 60000) return;
             attempts++;
             lastAttempt = Environment.TickCount;
-            onConsole?.Invoke(string.Format(ap.lp(293913795), (object)attempts));
+            onConsole?.Invoke(string.Format(ap.lp(293913795), attempts));
             try {
                 string output = string.Empty;
                 bool sent = CrestronConsole.SendControlSystemCommand(ap.lp(293913835), ref output);
                 Match match = findVersion(output);
-                onConsole?.Invoke(string.Format(ap.lp(293913848), (object)sent, (object)match.Success));
+                onConsole?.Invoke(string.Format(ap.lp(293913848), sent, match.Success));
                 if (!match.Success) return;
                 // If parsing throws, for example on overflow, versionText stays empty and a later
                 // call retries.

@@ -2,7 +2,7 @@ using System;
 using System.Globalization;
 
 namespace SOLNOTEC.Device.Lutron {
-    public partial class RadioRALight : SOLNOTEC.BaseClass.SOLNOTECLightDevice {
+    public class RadioRALight : SOLNOTEC.BaseClass.SOLNOTECLightDevice {
         public const string cDimmer = "Dimmer";
         public const string cSwitch = "Switch";
         private readonly SOLNOTECRadioRA radioRA;
@@ -22,8 +22,8 @@ namespace SOLNOTEC.Device.Lutron {
             Number = (system <= 1 ? 0 : 32) + zoneNumber;
             Index = Number - 1;
             ID = makeId(system, zoneNumber);
-            Name = system > 0 ? string.Format(ap.lp(293912993), (object)system, (object)zoneNumber) : string.Format(ap.lp(293912978), (object)zoneNumber);
-            Address = system > 0 ? string.Format(ap.lp(293913019), (object)system, (object)zoneNumber) : zoneNumber.ToString((IFormatProvider)CultureInfo.InvariantCulture);
+            Name = system > 0 ? string.Format(ap.lp(293912993), system, zoneNumber) : string.Format(ap.lp(293912978), zoneNumber);
+            Address = system > 0 ? string.Format(ap.lp(293913019), system, zoneNumber) : zoneNumber.ToString(CultureInfo.InvariantCulture);
             Manufacturer = ap.lp(293928036);
             Model = ap.lp(293928049);
             isDimmable = true;
@@ -66,14 +66,14 @@ namespace SOLNOTEC.Device.Lutron {
         private void setLevel(double value) {
             level = value;
         }
-        public override string ToString() => string.Format(ap.lp(293913034), new object[]{ID, Name, isSwitch ? ap.lp(293922840) : ap.lp(293928049), isOn ? ap.lp(293928126) : ap.lp(293928116), Level, isAvailable ? ap.lp(293928149) : ap.lp(293928135), isListed ? string.Empty : ap.lp(293913082)});
+        public override string ToString() => string.Format(ap.lp(293913034), ID, Name, isSwitch ? ap.lp(293922840) : ap.lp(293928049), isOn ? ap.lp(293928126) : ap.lp(293928116), Level, isAvailable ? ap.lp(293928149) : ap.lp(293928135), isListed ? string.Empty : ap.lp(293913082));
         /// <summary>
         /// A system of 0 or below gives the single-system ID form. Otherwise the ID carries both
         /// numbers.
         /// </summary>
         internal static string makeId(int system, int zoneNumber) {
-            if (system <= 0) return string.Format(ap.lp(293913104), (object)zoneNumber);
-            return string.Format(ap.lp(293913122), (object)system, (object)zoneNumber);
+            if (system <= 0) return string.Format(ap.lp(293913104), zoneNumber);
+            return string.Format(ap.lp(293913122), system, zoneNumber);
         }
         /// <summary>
         /// Returns an empty string on success, or a message listing the accepted types. Turning a
@@ -83,7 +83,7 @@ namespace SOLNOTEC.Device.Lutron {
             TypeMatch match = new TypeMatch();
             match.type = type;
             onConsole?.Invoke(ap.lp(293913145) + ID + ap.lp(293921055) + match.type);
-            string found = Array.Find<string>(types, new Predicate<string>(match.matches));
+            string found = Array.Find(types, match.matches);
             if (found == null) return ap.lp(293922777) + string.Join(ap.lp(293922801), types);
             bool changed = false;
             lock (sync) {
@@ -96,7 +96,7 @@ namespace SOLNOTEC.Device.Lutron {
             return string.Empty;
         }
         internal bool setAvailable(bool available) {
-            onConsole?.Invoke(string.Format(ap.lp(293913173), (object)ID, (object)available));
+            onConsole?.Invoke(string.Format(ap.lp(293913173), ID, available));
             // Reports a change only when the availability actually flips.
             bool changed = !(available == isAvailable);
             isAvailable = available;
@@ -107,7 +107,7 @@ namespace SOLNOTEC.Device.Lutron {
         /// dimmer at its last non-zero level.
         /// </summary>
         internal bool feedbackOn(bool on) {
-            onConsole?.Invoke(string.Format(ap.lp(293913210), (object)ID, (object)on));
+            onConsole?.Invoke(string.Format(ap.lp(293913210), ID, on));
             lock (sync) {
                 if (on == isOn) return false;
                 return applyLevel(on ? isSwitch ? 100d : onLevel : 0d);
@@ -119,7 +119,7 @@ namespace SOLNOTEC.Device.Lutron {
         /// on, so an off command keeps the level that setOn restores.
         /// </summary>
         private bool applyLevel(double value) {
-            onConsole?.Invoke(string.Format(ap.lp(293913246), (object)ID, (object)value));
+            onConsole?.Invoke(string.Format(ap.lp(293913246), ID, value));
             double clamped = Math.Max(0d, Math.Min(100d, value));
             if (isSwitch) clamped = clamped > 0d ? 100 : 0;
             bool on = clamped > 0d;
@@ -132,7 +132,7 @@ namespace SOLNOTEC.Device.Lutron {
             return changed;
         }
         public override void setOn() {
-            onConsole?.Invoke(string.Format(ap.lp(293913277), (object)ID, (object)onLevel));
+            onConsole?.Invoke(string.Format(ap.lp(293913277), ID, onLevel));
             sendLevel(isSwitch ? 100d : onLevel, TT);
         }
         public override void setOff() {
@@ -140,11 +140,11 @@ namespace SOLNOTEC.Device.Lutron {
             sendLevel(0d, TT);
         }
         public override void setI() {
-            onConsole?.Invoke(string.Format(ap.lp(293913337), (object)ID, (object)I));
+            onConsole?.Invoke(string.Format(ap.lp(293913337), ID, I));
             sendLevel(Math.Max(0d, Math.Min(1d, I)) * 100d, TT);
         }
         private void sendLevel(double value, long ms) {
-            onConsole?.Invoke(string.Format(ap.lp(293913375), (object)ID, (object)value, (object)ms));
+            onConsole?.Invoke(string.Format(ap.lp(293913375), ID, value, ms));
             // For an unlisted or unavailable zone nothing is sent, and the local state stays
             // unchanged.
             if (!isListed || !isAvailable) return;
@@ -153,23 +153,23 @@ namespace SOLNOTEC.Device.Lutron {
             int seconds;
             if (isSwitch) {
                 percent = value > 0d ? 100 : 0;
-                command = string.Format(ap.lp(293913416), (object)Zone, (object)(percent > 0 ? ap.lp(293927693) : ap.lp(293927712)));
+                command = string.Format(ap.lp(293913416), Zone, (percent > 0 ? ap.lp(293927693) : ap.lp(293927712)));
             } else {
                 percent = (int)Math.Round(Math.Max(0d, Math.Min(100d, value)), MidpointRounding.AwayFromZero);
                 // The fade is clamped to 0..240000 ms and rounded to whole seconds. 1500 ms gives
                 // 2 s. 400 ms gives 0, which selects the command without a fade time.
                 seconds = (int)Math.Round(Math.Max(0L, Math.Min(240000L, ms)) / 1000d, MidpointRounding.AwayFromZero);
-                command = seconds > 0 ? string.Format(ap.lp(293913452), (object)Zone, (object)percent, (object)seconds) : string.Format(ap.lp(293913434), (object)Zone, (object)percent);
+                command = seconds > 0 ? string.Format(ap.lp(293913452), Zone, percent, seconds) : string.Format(ap.lp(293913434), Zone, percent);
             }
             radioRA.sendCommand(command, this);
             bool changed;
             lock (sync) {
                 // Local state follows the percent just sent, without waiting for feedback.
-                changed = applyLevel((double)percent);
+                changed = applyLevel(percent);
             }
             if (changed) radioRA.notifyChanged(this);
         }
-        private sealed partial class TypeMatch {
+        private sealed class TypeMatch {
             public string type;
             public bool matches(string candidate) => string.Equals((candidate ?? string.Empty).Trim(), (type ?? string.Empty).Trim(), StringComparison.OrdinalIgnoreCase);
         }

@@ -145,9 +145,9 @@ namespace SOLNOTEC.Device.Lutron
       /// </summary>
       private void setConsoleLog()
       {
-         onConsole?.Invoke($"HomeWorks.SetConsoleLog2()\ntesting={isTesting}");
+         onConsole?.Invoke($"HomeWorks.SetConsoleLog()\ntesting={isTesting}");
          lock (consoleLock)
-            client.onConsole = isTesting ? onConsole : (Action<string>)null;
+            client.onConsole = isTesting ? onConsole : null;
       }
 
       public bool Link( string host, int port, string username, string password, int lights, bool testing = false )
@@ -302,7 +302,7 @@ namespace SOLNOTEC.Device.Lutron
          rxQueue.Clear();
          txQueue.Clear();
 
-         int timer;
+         int generation;
          lock (phaseLock)
          {
             telnetPhase = TELNETNONE;
@@ -310,19 +310,19 @@ namespace SOLNOTEC.Device.Lutron
             loginStep = TELNETLOGIN_NONE;
             // Each connect or disconnect bumps the generation, so a timer armed for an earlier
             // connection finds a mismatch and does nothing.
-            timer = ++timeoutGeneration;
+            generation = ++timeoutGeneration;
          }
 
          // With no username the device is expected to go live without a prompt, so the wait is
          // short: 1500 ms, which becomes 1.5 seconds for the timer. With a username it is 5
          // seconds.
-         var attempt = linkUsername.Length == 0 ? 1500 : 5000;
+         var waitMs = linkUsername.Length == 0 ? 1500 : 5000;
 
          lock (lightsLock)
          {
             // timeoutTimer is always swapped under lightsLock, also in killTimeout.
             timeoutTimer?.Dispose();
-            timeoutTimer = new SOLNOTECTimer(() => timeout(timer), attempt / 1000.0, false, false);
+            timeoutTimer = new SOLNOTECTimer(() => timeout(generation), waitMs / 1000.0, false, false);
          }
       }
 
@@ -332,12 +332,12 @@ namespace SOLNOTEC.Device.Lutron
       /// makes the link live. A stale generation, disposal or a phase already past NONE makes this
       /// a no-op.
       /// </summary>
-      private void timeout( int timer )
+      private void timeout( int generation )
       {
-         onConsole?.Invoke($"HomeWorks.Timeout: timer = {timer}, telnetPhase = {telnetPhase}");
+         onConsole?.Invoke($"HomeWorks.Timeout: generation = {generation}, telnetPhase = {telnetPhase}");
 
          lock (phaseLock)
-            if (timer != timeoutGeneration || disposed || telnetPhase != TELNETNONE)
+            if (generation != timeoutGeneration || disposed || telnetPhase != TELNETNONE)
                return;
             else
                telnetPhase = TELNETBANNER;
@@ -466,7 +466,7 @@ namespace SOLNOTEC.Device.Lutron
          using (var sync = new AutoResetEvent(false))
          using (var tcp = new SOLNOTECTcp() { autoReconnect = false })
          {
-            tcp.onConsole = isTesting ? onConsole : (Action<string>)null;
+            tcp.onConsole = isTesting ? onConsole : null;
             tcp.onException = (msg, ex) => { onException?.Invoke(msg, ex); };
             tcp.onRx = bytes => { lock (text) text.Append(Encoding.ASCII.GetString(bytes)); sync.Set(); };
 
@@ -526,14 +526,14 @@ namespace SOLNOTEC.Device.Lutron
          if (address == null)
             return null;
 
-         var hex = new StringBuilder();
+         var digits = new StringBuilder();
          foreach (var c in address)
             if (char.IsDigit(c))
-               hex.Append(c);
+               digits.Append(c);
             else if ("[]<>:,;/".IndexOf(c) >= 0)
-               hex.Append(':');
+               digits.Append(':');
 
-         var parts = hex.ToString().Split(new char[] { ':' }, StringSplitOptions.RemoveEmptyEntries);
+         var parts = digits.ToString().Split(new char[] { ':' }, StringSplitOptions.RemoveEmptyEntries);
          if (parts.Length < 3 || parts.Length > 5)
             return null;
 
@@ -644,9 +644,9 @@ namespace SOLNOTEC.Device.Lutron
 
          try
          {
-            string leap;
-            while ((leap = prompts.FirstOrDefault(x => item.Length > x.Length && item.StartsWith(x))) != null)
-               item = item.Substring(leap.Length).Trim();
+            string prefix;
+            while ((prefix = prompts.FirstOrDefault(x => item.Length > x.Length && item.StartsWith(x))) != null)
+               item = item.Substring(prefix.Length).Trim();
 
             if (item.Length == 0)
                return;
@@ -750,8 +750,8 @@ namespace SOLNOTEC.Device.Lutron
 
          foreach (var b in Lights.Where(x => x.isPlaced && x.Address == address))
          {
-            var wasUnknown = isConnected && b.setAvailable(true);
-            if (b.setLevel(value) || wasUnknown)
+            var cameBack = isConnected && b.setAvailable(true);
+            if (b.setLevel(value) || cameBack)
                onUpdate?.Invoke(b);
          }
       }

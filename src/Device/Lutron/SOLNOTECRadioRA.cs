@@ -981,11 +981,11 @@ namespace SOLNOTEC.Device.Lutron
       return device.setAddress(this, address, type);
     }
 
-    internal void setAddress(string client, bool isSwitchType)
+    internal void setAddress(string address, bool isSwitchType)
     {
-      onConsole?.Invoke($"{nameof(HomeWorksLight)}.{nameof(setAddress)}:{ID} {client}:{(isSwitchType ? cSwitch : cDimmer)}");
+      onConsole?.Invoke($"{nameof(HomeWorksLight)}.{nameof(setAddress)}:{ID} {address}:{(isSwitchType ? cSwitch : cDimmer)}");
       
-      Address = client;
+      Address = address;
       setSwitch(isSwitchType);
       Model = isSwitchType ? cSwitch : cDimmer;
     }
@@ -1068,25 +1068,25 @@ namespace SOLNOTEC.Device.Lutron
       setLevel(Math.Max(0, Math.Min(1, I)) * 100, TT);
     }
 
-    void setLevel(double level, long xt)
+    void setLevel(double level, long ms)
     {
-      onConsole?.Invoke($"{nameof(HomeWorksLight)}.{nameof(setLevel)}:{ID}:{Address}:{level}:{xt}");
+      onConsole?.Invoke($"{nameof(HomeWorksLight)}.{nameof(setLevel)}:{ID}:{Address}:{level}:{ms}");
 
       // Unplaced or unlisted lights send nothing.
       if (!isPlaced)
         return;
 
       // Dimmer levels round half away from zero (49.5 becomes 50); switches send 0 or 100.
-      int L0 = isSwitch ? level > 0 ? 100 : 0 : (int) Math.Round(level, MidpointRounding.AwayFromZero);
+      int percent = isSwitch ? level > 0 ? 100 : 0 : (int) Math.Round(level, MidpointRounding.AwayFromZero);
       // Milliseconds become seconds rounded half away from zero, e.g. 1500 becomes 2; negatives
       // become 0, and switches always get 0.
-      int s = isSwitch ? 0 : (int) Math.Round(Math.Max(0, xt) / 1000.0, MidpointRounding.AwayFromZero);
+      int seconds = isSwitch ? 0 : (int) Math.Round(Math.Max(0, ms) / 1000.0, MidpointRounding.AwayFromZero);
 
-      device.sendTx($"FADEDIM,{L0},{SOLNOTECHomeWorks.fadeTime(s)},,,{Address}");
+      device.sendTx($"FADEDIM,{percent},{SOLNOTECHomeWorks.fadeTime(seconds)},,,{Address}");
 
       // The level is recorded locally only while available; otherwise only the command goes out.
       if (isAvailable)
-        device.setLevel(Address, (double) L0);
+        device.setLevel(Address, percent);
     }
   }
 }
