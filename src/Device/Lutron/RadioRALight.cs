@@ -19,7 +19,7 @@ namespace SOLNOTEC.Device.Lutron {
             setZone(zoneNumber);
             // Zones of system 2 and above are numbered after the first 32, so system 2, zone 5
             // gives Number 37 and Index 36. Systems 0 and 1 both use the bare zone number.
-            Number = (system <= 1 ? 0 : 32) + zoneNumber;
+            Number = (system <= 1 ? 0 : SOLNOTECRadioRA.zonesMax) + zoneNumber;
             Index = Number - 1;
             ID = makeId(system, zoneNumber);
             Name = system > 0 ? string.Format(ap.lp(293912993), system, zoneNumber) : string.Format(ap.lp(293912978), zoneNumber);
