@@ -153,7 +153,7 @@ namespace SOLNOTEC.Device.Lutron {
             int seconds;
             if (isSwitch) {
                 percent = value > 0d ? 100 : 0;
-                command = string.Format(ap.lp(293913416), Zone, (percent > 0 ? ap.lp(293927693) : ap.lp(293927712)));
+                command = string.Format(ap.lp(293913416), Zone, percent > 0 ? ap.lp(293927693) : ap.lp(293927712));
             } else {
                 percent = (int)Math.Round(Math.Max(0d, Math.Min(100d, value)), MidpointRounding.AwayFromZero);
                 // The fade is clamped to 0..240000 ms and rounded to whole seconds. 1500 ms gives

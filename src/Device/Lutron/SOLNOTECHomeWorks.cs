@@ -259,7 +259,7 @@ namespace SOLNOTEC.Device.Lutron
       /// </summary>
       internal string setAddress( HomeWorksLight b, string address, string status )
       {
-         onConsole?.Invoke($"HomeWorks.SendData: id={b.ID}, {address}, {status}");
+         onConsole?.Invoke($"HomeWorks.SetAddress: id={b.ID}, {address}, {status}");
 
          var resolved = normalize(address);
          if (resolved == null)
@@ -746,7 +746,7 @@ namespace SOLNOTEC.Device.Lutron
       /// </summary>
       internal void setLevel( string address, double value )
       {
-         onConsole?.Invoke($"HomeWorks.ProcessFeedback: {address} = {value}");
+         onConsole?.Invoke($"HomeWorks.SetLevel: {address} = {value}");
 
          foreach (var b in Lights.Where(x => x.isPlaced && x.Address == address))
          {
